@@ -19,7 +19,7 @@ public static class NeuralRenderingStatusText
             return "Off";
         }
 
-        if (upscaler == UpscalerKind.None)
+        if (upscaler == UpscalerKind.Off)
         {
             return "Select an Upscaler";
         }
