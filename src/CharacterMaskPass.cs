@@ -5,7 +5,7 @@ using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Rendering.Universal;
-using UnityEngine.Rendering.Universal.PostProcessPassRenderGraph;
+using static UnityEngine.Rendering.Universal.PostProcessPassRenderGraph;
 
 namespace BigScale;
 

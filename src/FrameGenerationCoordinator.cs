@@ -892,8 +892,8 @@ internal sealed class FrameGenerationCoordinator
         _scopeEpoch = _approvedGeometry.HistoryEpoch;
         // Only these two providers take the HUD-less path; all others capture at CaptureEnd
         // without a colour image.
-        _scopeNeedsHudless = _lastRequestedKind == BigScale.Core.FrameGenerationKind.Fsr2 ||
-                             _lastRequestedKind == BigScale.Core.FrameGenerationKind.XeLl;
+        _scopeNeedsHudless = _lastRequestedKind == BigScale.Core.FrameGenerationKind.Fsr ||
+                             _lastRequestedKind == BigScale.Core.FrameGenerationKind.XeSs;
         _scope = true;
     }
 

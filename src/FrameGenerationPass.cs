@@ -86,7 +86,7 @@ internal sealed class FrameGenerationPass
     {
         // Without a HUD-less requirement the bound flag is meaningless, so it is cleared before it
         // decides texture access and submission flags.
-        if (hudless == HudlessRequirement.Unavailable)
+        if (hudless == HudlessRequirement.None)
         {
             boundHudless = false;
         }
@@ -97,7 +97,7 @@ internal sealed class FrameGenerationPass
             return false;
         }
 
-        if (hudless != HudlessRequirement.Unavailable)
+        if (hudless != HudlessRequirement.None)
         {
             if (!color.IsValid())
             {
@@ -307,7 +307,7 @@ internal sealed class FrameGenerationPass
                     return;
                 }
 
-                if (hudless != HudlessRequirement.Unavailable)
+                if (hudless != HudlessRequirement.None)
                 {
                     // For a bound target no texture pointer is passed; flag 4 tells the bridge to
                     // use the target bound before the plugin event instead.

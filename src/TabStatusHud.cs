@@ -34,6 +34,12 @@ namespace BigScale
                 => Instance?.Bind(__instance);
 
             /// <summary>
+            /// This runs after every FPSDisplay Update, once the game has written the stock text.
+            /// </summary>
+            internal static void AfterFpsUpdate()
+                => Instance?.OnFpsUpdated();
+
+            /// <summary>
             /// Returns how many of the two hooks were installed, from 0 to 2. A failed hook is
             /// reported and skipped rather than thrown.
             /// </summary>
