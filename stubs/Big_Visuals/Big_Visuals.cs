@@ -13,7 +13,7 @@ using UnityEngine.Rendering.Universal;
 
 namespace Big_Visuals
 {
-    [BepInPlugin("local.bigvisuals", "Big Visuals", "1.0.0")]
+    [BepInPlugin("Big_Visuals", "Big Visuals", "1.0.0")]
     public class BigVisualsPlugin : BasePlugin
     {
         public override void Load()
