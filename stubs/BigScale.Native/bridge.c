@@ -12,6 +12,7 @@
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <uchar.h>
 
@@ -283,6 +284,13 @@ static VrFgStatus vr;
 static int vr_enabled, vr_shut_down;
 static uint64_t vr_frames_since_enable;
 
+/* The device's limits, read at Initialize from BIGSCALE_STANDIN_DEVICE (the example's --device
+ * option), e.g. "lacks=3,fault-after=40,queue-full-after=30": an upscaler kind the GPU has no
+ * runtime for, the evaluation at which the GPU faults, the packet from which the queue stays
+ * full. Unset, the device has none of them. */
+static int device_lacks = -1;
+static unsigned device_fault_after, device_queue_full_after, device_packets;
+
 static void say(const char *format, ...) __attribute__((format(printf, 1, 2)));
 
 static void say(const char *format, ...)
@@ -354,7 +362,7 @@ static ModeInfo mode_for(int index, int upscaler, int width, int height)
     mode.MinHeight = (uint32_t)height / 4 > MIN_INPUT ? (uint32_t)height / 4 : MIN_INPUT;
     mode.MaxWidth = (uint32_t)width;
     mode.MaxHeight = (uint32_t)height;
-    mode.Supported = upscaler > 0 && upscaler < UPSCALER_KINDS
+    mode.Supported = upscaler > 0 && upscaler < UPSCALER_KINDS && upscaler != device_lacks
         && mode.OptimalWidth >= MIN_INPUT && mode.OptimalHeight >= MIN_INPUT;
     return mode;
 }
@@ -477,6 +485,13 @@ static int evaluate_error(const Frame *f, char *reason, size_t cap)
     if (status.State == STATE_FAULTED)
     {
         /* the earlier fault's reason stays */
+        return ERROR_FAULTED;
+    }
+    if (device_fault_after > 0 && status.TotalEvaluations + 1 >= device_fault_after)
+    {
+        device_fault_after = 0;
+        snprintf(reason, cap, "the GPU device was removed during evaluation %llu",
+            (unsigned long long)status.TotalEvaluations + 1);
         return ERROR_FAULTED;
     }
     ModeInfo mode = mode_for(mode_index(f->Preset), f->Upscaler, f->OutputWidth, f->OutputHeight);
@@ -813,6 +828,15 @@ int32_t BIGSCALE_Initialize(const char16_t *runtime_dir, const char16_t *data_di
     initialized = 1;
     shut_down = 0;
     probed = 0;
+    const char *at = getenv("BIGSCALE_STANDIN_DEVICE");
+    while (at != NULL && *at != '\0')
+    {
+        sscanf(at, "lacks=%d", &device_lacks);
+        sscanf(at, "fault-after=%u", &device_fault_after);
+        sscanf(at, "queue-full-after=%u", &device_queue_full_after);
+        at = strchr(at, ',');
+        at = at != NULL ? at + 1 : NULL;
+    }
     status.State = STATE_READY;
     status.RuntimeVersion = BIGSCALE_GetAbiVersion();
     update_completion_base();
@@ -856,6 +880,10 @@ void *BIGSCALE_QueueFrame(const Frame *frame)
     {
         status.LastResult = status.LastError = ERROR_ABI_MISMATCH;
         say("packet rejected: abi %u size %u", frame->Abi, frame->Size);
+    }
+    else if (device_queue_full_after > 0 && ++device_packets >= device_queue_full_after)
+    {
+        say("packet rejected: the queue is full");
     }
     else
     {

@@ -37,7 +37,14 @@ internal sealed class ExampleRun
 
     internal static ExampleRun Start(string script, params string[] options) => In(NewGame(), script, options);
 
-    internal static ExampleRun In(string game, string script, params string[] options)
+    internal static ExampleRun In(string game, string script, params string[] options) =>
+        Run(game, null, script, options);
+
+    /// <summary>A run on a stand-in GPU with limits (the bridge's BIGSCALE_STANDIN_DEVICE).</summary>
+    internal static ExampleRun OnDevice(string device, string script, params string[] options) =>
+        Run(NewGame(), device, script, options);
+
+    private static ExampleRun Run(string game, string? device, string script, string[] options)
     {
         // The test assembly sits in <repo>/tests/BigScale.Tests/bin/<configuration>/<framework>.
         var build = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -50,6 +57,10 @@ internal sealed class ExampleRun
             RedirectStandardError = true,
             UseShellExecute = false,
         };
+        if (device != null)
+        {
+            start.Environment["BIGSCALE_STANDIN_DEVICE"] = device;
+        }
         foreach (string argument in new[] { example, "--game", game }.Concat(options))
         {
             start.ArgumentList.Add(argument);
