@@ -163,6 +163,8 @@ internal static class Program
             case "edit": Edit(bigScale, words[1], rest.Substring(words[1].Length).Trim()); break;
             case "leave-world": Game.LeaveWorld(); break;
             case "enter-world": Game.EnterWorld(); break;
+            case "die": Game.SetLocalPlayerAlive(false); break;
+            case "respawn": Game.SetLocalPlayerAlive(true); break;
             case "camera": Console.WriteLine(DescribeCamera()); break;
             case "cfg": Console.WriteLine(File.ReadAllText(bigScale.Config.ConfigFilePath)); break;
             case "unload": bigScale.Unload(); break;

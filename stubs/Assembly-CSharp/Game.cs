@@ -33,6 +33,7 @@ public static class Game
     private static RectTransform s_Column;
     private static Transform s_Pages;
     private static WorldMenuManager s_WorldMenu;
+    private static GameObject s_LocalPlayer;
 
     /// <summary>
     /// Starts the game: graphics set up once, then the gameplay scene. The two options build the
@@ -71,6 +72,17 @@ public static class Game
         s_Pages = null;
         s_WorldMenu = null;
         SceneManager.UnloadScene(s_Scene);
+    }
+
+    /// <summary>
+    /// The local player dies (false) or respawns (true): its character is deactivated meanwhile,
+    /// so the world runs on without a ready local player.
+    /// </summary>
+    public static void SetLocalPlayerAlive(bool alive)
+    {
+        var player = WorldManager.localPlayerCharacter;
+        if (player != null) s_LocalPlayer = player.gameObject;
+        if (s_LocalPlayer != null) s_LocalPlayer.SetActive(alive);
     }
 
     public static void OpenSettings()

@@ -755,10 +755,12 @@ static void process_fg(FgSlot *slot)
     if (f.Generation == fg_config.Generation && fg_frames_in_generation++ == 0)
     {
         say("FG first present generation=%u camera=%d render=%dx%d output=%dx%d present=%llu/%llu "
-            "rendered=%llu generated=%llu", f.Generation, f.CameraId, f.RenderWidth,
-            f.RenderHeight, f.OutputWidth, f.OutputHeight, (unsigned long long)f.PresentId,
-            (unsigned long long)fg_begun, (unsigned long long)fg.RenderedPresents,
-            (unsigned long long)fg.GeneratedPresents);
+            "rendered=%llu generated=%llu depth=%d motion=%d hudless=%s", f.Generation, f.CameraId,
+            f.RenderWidth, f.RenderHeight, f.OutputWidth, f.OutputHeight,
+            (unsigned long long)f.PresentId, (unsigned long long)fg_begun,
+            (unsigned long long)fg.RenderedPresents, (unsigned long long)fg.GeneratedPresents,
+            f.Depth != NULL, f.Motion != NULL,
+            f.Hudless != NULL ? "texture" : (f.Flags & 4u) != 0 ? "bound-target" : "none");
     }
     fg_update_state();
     /* The presenter window shows multiplier-1 generated frames between two rendered ones. */
