@@ -22,7 +22,7 @@ internal static class Program
 {
     private const string Usage =
         "options: --game <dir> --api <GraphicsDeviceType> -bigwalkvr-vr --companion <BigWalkVR|Big_Visuals> " +
-        "--conflict <guid> --no-bridge --short-graphics --no-fps-display";
+        "--conflict <guid> --no-bridge --short-graphics --no-fps-display --without-shader <name>";
 
     private static readonly List<BasePlugin> Loaded = new();
 
@@ -34,6 +34,7 @@ internal static class Program
         bool bridge = true;
         bool shortGraphics = false;
         bool fpsDisplay = true;
+        var withoutShaders = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -47,6 +48,7 @@ internal static class Program
                 case "--no-bridge": bridge = false; break;
                 case "--short-graphics": shortGraphics = true; break;
                 case "--no-fps-display": fpsDisplay = false; break;
+                case "--without-shader": withoutShaders.Add(args[++i]); break;
                 default:
                     Console.Error.WriteLine($"unknown option {args[i]}; {Usage}");
                     return 2;
@@ -63,7 +65,7 @@ internal static class Program
             LoadPlugin(Path.Combine(plugins, companion, companion + ".dll"));
         }
         var bigScale = LoadPlugin(Path.Combine(plugins, "BigScale", "BigScale.dll"));
-        Game.Start(shortGraphics, fpsDisplay);
+        Game.Start(shortGraphics, fpsDisplay, withoutShaders);
 
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -146,11 +148,18 @@ internal static class Program
                 Report(Game.PressArrow(CaptionOf(rest), words[^1] == "right"), rest);
                 break;
             case "action":
-                Report(Game.RowAction(words[1], words[2], words.Length > 3 ? int.Parse(words[3]) : 0), rest);
+                // "Frame Multiplier ActionCycle -1": the caption is everything before the action.
+                int at = Array.FindLastIndex(words, word => word.StartsWith("Action", StringComparison.Ordinal));
+                Report(at > 1 && Game.RowAction(string.Join(' ', words[1..at]), words[at],
+                    at + 1 < words.Length ? int.Parse(words[at + 1]) : 0), rest);
                 break;
             case "drag":
                 Report(Game.DragSlider(CaptionOf(rest), float.Parse(words[^1], CultureInfo.InvariantCulture)), rest);
                 break;
+            case "hold-slider":
+                Report(Game.HoldSlider(CaptionOf(rest), float.Parse(words[^1], CultureInfo.InvariantCulture)), rest);
+                break;
+            case "release-slider": Game.ReleaseSlider(); break;
             case "select": Report(Game.Select(rest), rest); break;
             case "deselect": Game.Deselect(); break;
             case "move": Report(Game.Move(rest), rest); break;
@@ -166,6 +175,8 @@ internal static class Program
             case "die": Game.SetLocalPlayerAlive(false); break;
             case "respawn": Game.SetLocalPlayerAlive(true); break;
             case "camera": Console.WriteLine(DescribeCamera()); break;
+            case "eyes": Console.WriteLine(DescribeEyes()); break;
+            case "players": Console.Write(DescribePlayers()); break;
             case "cfg": Console.WriteLine(File.ReadAllText(bigScale.Config.ConfigFilePath)); break;
             case "unload": bigScale.Unload(); break;
             // The game quits: every behaviour hears OnApplicationQuit. The session itself ends
@@ -215,6 +226,32 @@ internal static class Program
         File.WriteAllLines(path, lines);
         plugin.Config.Reload();
     }
+
+    /// <summary>Each player renderer: its motion-vector mode and its materials.</summary>
+    private static string DescribePlayers()
+    {
+        var text = new System.Text.StringBuilder();
+        foreach (PlayerCharacter player in PlayerCharacter.allPlayerCharacters)
+        {
+            foreach (Renderer renderer in player.GetComponentsInChildren<Renderer>(true))
+            {
+                text.Append($"{player.name}/{renderer.name}: {renderer.motionVectorGenerationMode}; ")
+                    .AppendLine(string.Join(", ", renderer.sharedMaterials.Select(material => material.name)));
+            }
+        }
+        return text.ToString();
+    }
+
+    /// <summary>
+    /// The VR companion's eye projections as it last published them for its stereo shaders; a
+    /// sub-pixel jitter shows in their [0,2] and [1,2] entries.
+    /// </summary>
+    private static string DescribeEyes() => string.Join("\n", Enumerable.Range(0, 2).Select(eye =>
+    {
+        Matrix4x4 projection = Shader.GetGlobalMatrix(Shader.PropertyToID("bigwalkvr_StereoMatrixP" + eye));
+        return $"eye {eye}: projection [0,2]={projection[0, 2].ToString("F6", CultureInfo.InvariantCulture)} " +
+            $"[1,2]={projection[1, 2].ToString("F6", CultureInfo.InvariantCulture)}";
+    }));
 
     private static string DescribeCamera()
     {

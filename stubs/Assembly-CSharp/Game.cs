@@ -28,21 +28,25 @@ public static class Game
     private static Scene s_Scene;
     private static bool s_ShortGraphicsPage;
     private static bool s_WithFpsDisplay = true;
+    private static readonly HashSet<string> s_WithoutShaders = new(StringComparer.OrdinalIgnoreCase);
     private static TMP_FontAsset s_Font;
     private static SettingsMenu s_Menu;
     private static RectTransform s_Column;
     private static Transform s_Pages;
     private static WorldMenuManager s_WorldMenu;
+    private static Slider s_HeldSlider;
     private static GameObject s_LocalPlayer;
 
     /// <summary>
-    /// Starts the game: graphics set up once, then the gameplay scene. The two options build the
-    /// broken variants: a Graphics page with three rows, a details overlay without its FPSDisplay.
+    /// Starts the game: graphics set up once, then the gameplay scene. The options build the
+    /// broken variants: a Graphics page with three rows, a details overlay without its FPSDisplay,
+    /// a build without some shaders (a name, or "shader/pass" as UsePass names one pass).
     /// </summary>
-    public static void Start(bool shortGraphicsPage = false, bool withFpsDisplay = true)
+    public static void Start(bool shortGraphicsPage = false, bool withFpsDisplay = true, IEnumerable<string> withoutShaders = null)
     {
         s_ShortGraphicsPage = shortGraphicsPage;
         s_WithFpsDisplay = withFpsDisplay;
+        if (withoutShaders != null) s_WithoutShaders.UnionWith(withoutShaders);
         SetUpGraphics();
         EnterWorld();
     }
@@ -136,13 +140,27 @@ public static class Game
     /// <summary>Presses on the row's slider, drags it to the value and releases it.</summary>
     public static bool DragSlider(string caption, float value)
     {
+        if (!HoldSlider(caption, value)) return false;
+        ReleaseSlider();
+        return true;
+    }
+
+    /// <summary>Presses on the row's slider and drags it to the value, keeping the pointer down.</summary>
+    public static bool HoldSlider(string caption, float value)
+    {
         Slider slider = FindRow(caption)?.slider;
         if (slider == null || !slider.IsInteractable()) return false;
-        var pointer = new PointerEventData(EventSystem.current);
-        slider.OnPointerDown(pointer);
+        slider.OnPointerDown(new PointerEventData(EventSystem.current));
         slider.value = value;
-        slider.OnPointerUp(pointer);
+        s_HeldSlider = slider;
         return true;
+    }
+
+    /// <summary>Lets go of the slider held by HoldSlider.</summary>
+    public static void ReleaseSlider()
+    {
+        if (s_HeldSlider != null) s_HeldSlider.OnPointerUp(new PointerEventData(EventSystem.current));
+        s_HeldSlider = null;
     }
 
     /// <summary>Selects the row's slider, or its first selectable.</summary>
@@ -238,18 +256,22 @@ public static class Game
             {
                 name = "GameURP", renderScale = 1f, msaaSampleCount = 4, upscalingFilter = UpscalingFilterSelection.Auto,
             };
-        if (Shader.Find("Hidden/Internal-Colored") == null)
-            new Shader("Hidden/Internal-Colored",
-                new[] { "_Color", "_SrcBlend", "_DstBlend", "_ZWrite", "_ZTest", "_Cull", "_ZBias" },
-                ("", null));
-        if (Shader.Find("Universal Render Pipeline/Lit") == null)
-            new Shader("Universal Render Pipeline/Lit", new[] { "_BaseMap", "_BaseColor", "_Cull", "_ZWrite" },
-                ("ForwardLit", "UniversalForward"), ("ShadowCaster", "ShadowCaster"), ("DepthOnly", "DepthOnly"),
-                ("MotionVectors", "MotionVectors"));
+        LoadShader("Hidden/Internal-Colored",
+            new[] { "_Color", "_SrcBlend", "_DstBlend", "_ZWrite", "_ZTest", "_Cull", "_ZBias" },
+            ("", null));
+        LoadShader("Universal Render Pipeline/Lit", new[] { "_BaseMap", "_BaseColor", "_Cull", "_ZWrite" },
+            ("ForwardLit", "UniversalForward"), ("ShadowCaster", "ShadowCaster"), ("DepthOnly", "DepthOnly"),
+            ("MotionVectors", "MotionVectors"));
         foreach (string name in new[] { "househouse/PlayerSkin", "househouse/PlayerClothes", "househouse/PlayerEyes", "househouse/PlayerNose" })
-            if (Shader.Find(name) == null)
-                new Shader(name, new[] { "_BaseMap", "_BaseColor" },
-                    ("ForwardLit", "UniversalForward"), ("ShadowCaster", "ShadowCaster"), ("DepthOnly", "DepthOnly"));
+            LoadShader(name, new[] { "_BaseMap", "_BaseColor" },
+                ("ForwardLit", "UniversalForward"), ("ShadowCaster", "ShadowCaster"), ("DepthOnly", "DepthOnly"));
+    }
+
+    // Loaded once, unless the build left the shader or some of its passes out.
+    private static void LoadShader(string name, string[] properties, params (string Name, string LightMode)[] passes)
+    {
+        if (Shader.Find(name) != null || s_WithoutShaders.Contains(name)) return;
+        new Shader(name, properties, Array.FindAll(passes, pass => !s_WithoutShaders.Contains(name + "/" + pass.Name)));
     }
 
     private static void BuildWorld()
@@ -307,10 +329,12 @@ public static class Game
         var part = new GameObject(name) { layer = PlayerLayer };
         part.transform.SetParent(root.transform, false);
         var renderer = part.AddComponent<T>();
-        var materials = new Material[shaders.Length];
+        var materials = new List<Material>();
+        // A material whose shader the build left out is left out with it.
         for (int i = 0; i < shaders.Length; i++)
-            materials[i] = new Material(Shader.Find(shaders[i])) { name = root.name + "_" + name + "_" + i };
-        renderer.sharedMaterials = new Il2CppReferenceArray<Material>(materials);
+            if (Shader.Find(shaders[i]) != null)
+                materials.Add(new Material(Shader.Find(shaders[i])) { name = root.name + "_" + name + "_" + i });
+        renderer.sharedMaterials = new Il2CppReferenceArray<Material>(materials.ToArray());
         renderer.motionVectorGenerationMode = MotionVectorGenerationMode.Camera;
         return renderer;
     }

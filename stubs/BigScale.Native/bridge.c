@@ -240,7 +240,7 @@ enum { STATE_IDLE = 0, STATE_READY = 1, STATE_ACTIVE = 2, STATE_UNSUPPORTED = 3,
 /* Result 0 is success; 1 and 19 are Native.Error*, the others the bridge's own. */
 enum { ERROR_ABI_MISMATCH = 1, ERROR_MISSING_RESOURCE = 2, ERROR_UNSUPPORTED_SIZE = 3,
        ERROR_FAULTED = 4, ERROR_INVALID = 5, ERROR_STALE_PACKET = 19 };
-enum { NEURAL_OFF = 0, NEURAL_WAITING = 1, NEURAL_ACTIVE = 2, NEURAL_UNSUPPORTED = 5 };
+enum { NEURAL_OFF = 0, NEURAL_WAITING = 1, NEURAL_ACTIVE = 2, NEURAL_FAILED = 4, NEURAL_UNSUPPORTED = 5 };
 enum { COMPLETION_RETIRED = 1 };
 enum { LAYOUT_2D = 0 };
 
@@ -376,6 +376,11 @@ static void update_neural(void)
     else if (stereo_seen)
     {
         status.NeuralState = NEURAL_UNSUPPORTED;
+    }
+    else if (status.State == STATE_FAULTED)
+    {
+        /* a faulted device runs no neural stage either */
+        status.NeuralState = NEURAL_FAILED;
     }
     else
     {
