@@ -302,8 +302,10 @@ internal sealed class RenderCoordinator
             _graphics.PruneDestroyed();
             _output.Collect();
             _maskSource.Tick();
-            // Player motion vectors feed the reconstruction; outside it the game's own are left.
-            _motion.Tick(_enabled && _plan.OwnsRendering);
+            // The characters' own motion serves the no-residual (ANR) frame generation, which has
+            // no residual to hide a missing one; outside it the game's motion setup is left.
+            _motion.Tick(!xr && _enabled
+                && UpscalingModes.Selectable(_settings.FrameGeneration.Value) == FrameGenerationKind.Anr);
         }
 
         FrameGeneration.SetReconstructionActive(_plan.OwnsRendering);

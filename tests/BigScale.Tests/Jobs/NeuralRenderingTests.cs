@@ -40,20 +40,21 @@ public class NeuralRenderingTests
     }
 
     [Fact]
-    public void PlayerRenderersGetObjectMotionWhileUpscalingAndAreRestoredWhenDisabledAndAtShutdown()
+    public void PlayerRenderersGetObjectMotionForNoResidualFrameGenerationAndAreRestoredAfter()
     {
-        var run = ExampleRun.Start("frames 5; players; edit General.Enabled false; frames 2; players; " +
-            "edit General.Enabled true; frames 10; quit; players");
+        var run = ExampleRun.Start("frames 5; players; edit FrameGeneration.Provider Anr; frames 5; players; " +
+            "edit General.Enabled false; frames 2; players; edit General.Enabled true; frames 10; quit; players");
 
         // Body has no motion pass of its own, the clothes' URP Lit has one, the head has two
         // submeshes and the nose is hidden.
         Assert.Equal(new[]
         {
+            "LocalPlayer/Body: Camera; LocalPlayer_Body_0",
             "LocalPlayer/Body: Object; LocalPlayer_Body_0, BigScale.ObjectMotion",
             "LocalPlayer/Body: Camera; LocalPlayer_Body_0",
             "LocalPlayer/Body: Camera; LocalPlayer_Body_0",
         }, run.Lines("LocalPlayer/Body:"));
-        Assert.Equal(new[] { "Object", "Camera", "Camera" }, run.Lines("RemotePlayer/Clothes:").Select(Mode));
+        Assert.Equal(new[] { "Camera", "Object", "Camera", "Camera" }, run.Lines("RemotePlayer/Clothes:").Select(Mode));
         Assert.All(run.Lines("/Head:").Concat(run.Lines("/Nose:")), line => Assert.Equal("Camera", Mode(line)));
         Assert.Contains("player motion vectors restored 4 renderer(s): disabled", run.Output);
         Assert.Contains("player motion vectors restored 4 renderer(s): unloaded", run.Output);
@@ -62,7 +63,7 @@ public class NeuralRenderingTests
     [Fact]
     public void ShadersTheGameWasBuiltWithoutAreReportedOnceAndTheFrameStillRenders()
     {
-        var run = Run("", "frames 130; players; camera",
+        var run = Run("", "edit FrameGeneration.Provider Anr; frames 130; players; camera",
             "--without-shader", "Hidden/Internal-Colored", "--without-shader", "Universal Render Pipeline/Lit/MotionVectors");
 
         Assert.Single(run.Lines("Hidden/Internal-Colored is unavailable; character masking is unavailable"));
