@@ -1487,7 +1487,8 @@ internal sealed class RenderCoordinator
 
     internal void RefreshFrameGenerationStatus(bool settingsOpen)
     {
-        FrameGeneration.RefreshStatusLine(settingsOpen);
+        // Without the bridge there is no presenter to hide, and nothing native may be called.
+        FrameGeneration.RefreshStatusLine(settingsOpen && _renderEvent != IntPtr.Zero);
     }
 
     private RendererState CurrentState()

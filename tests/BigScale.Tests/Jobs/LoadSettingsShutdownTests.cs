@@ -36,12 +36,15 @@ public class LoadSettingsShutdownTests
     }
 
     [Fact]
-    public void AMissingBridgeFileIsNamed()
+    public void AMissingBridgeFileIsNamedAndTheUpscalingPageStillOpens()
     {
-        var run = ExampleRun.Start("frames 3; hold-tab; frames 2; hud", "--no-bridge");
+        var run = ExampleRun.Start(
+            "frames 3; hold-tab; frames 2; hud; settings; frames 2; tab Upscaling; page; quit", "--no-bridge");
 
         Assert.Contains("BigScale.Native.dll does not exist.", run.Output);
         Assert.Contains("Unsupported: BigScale.Native.dll is missing from the plugin directory", run.Output);
+        Assert.Contains("page BigScale.Settings\n  Enabled = On\n  Upscaler = NVIDIA DLSS", run.Output);
+        Assert.Single(run.Lines("BigScale shut down: hooks removed"));
     }
 
     [Fact]
