@@ -269,7 +269,7 @@ internal sealed class FrameGenerationCoordinator
         // Native is reconfigured only when something it sees has changed. This includes a new
         // generation, which InvalidateGeneration and ApprovePendingGeometry advance. After a
         // reconfigure, the activity tracker is reset once native reports that generation.
-        if (providerValue != _provider || xrValue != _xr || menuValue != _menu ||
+        if (requestedValue != _provider || xrValue != _xr || menuValue != _menu ||
             providerValue != _effectiveProvider ||
             _generation != _configuredGeneration ||
             durableMultiplier != _configuredMultiplier)

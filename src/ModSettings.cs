@@ -121,9 +121,9 @@ internal sealed class ModSettings
             DLSS5CharacterMaskShaders = config.Bind("DLSS5", "CharacterMaskShaders", string.Empty,
                 "Optional comma-separated shader-name substrings added to the built-in character mask. " +
                 "Empty means the built-in player shaders only.");
-            // Repairs here raise no Changed event because the change handlers are not attached
-            // yet; each repair of a broken file is still reported once.
-            Normalize(announce: true);
+            // Repairs here are silent because the change handlers are not attached yet, so loading
+            // a broken file raises no Changed event.
+            Normalize(announce: false);
             config.Save();
         }
         finally { config.SaveOnConfigSet = oldSaveOnConfigSet; }

@@ -44,12 +44,18 @@ public class FrameGenerationTests
     }
 
     [Fact]
-    public void OutsideGameplayFrameGenerationWaits()
+    public void OutsideGameplayFrameGenerationWaitsAndTheBridgeIsConfiguredOnceEachWay()
     {
-        var run = ExampleRun.Start("edit FrameGeneration.Provider Nvidia; frames 60; die; " + Hud);
+        var run = ExampleRun.Start("edit FrameGeneration.Provider Nvidia; frames 60; die; " + Hud +
+            "; respawn; frames 30");
 
         Assert.Contains("frame generation suspended: waiting for gameplay.", run.Output);
         Assert.Contains("FG: NVIDIA - 2x - Suspended: waiting for gameplay", run.Output);
+        string suspended = run.Output.Substring(run.Output.IndexOf("> die"));
+        string respawned = suspended.Substring(suspended.IndexOf("> respawn"));
+        Assert.Single(Regex.Matches(suspended.Substring(0, suspended.IndexOf("> respawn")), "FG configure"));
+        Assert.Single(Regex.Matches(respawned, "FG configure provider=1"));
+        Assert.Single(Regex.Matches(respawned, "FG configure"));
     }
 
     [Fact]

@@ -59,20 +59,21 @@ public class LoadSettingsShutdownTests
     }
 
     [Fact]
-    public void InvalidStoredValuesAreRepairedAndARunTimeChangeIsAppliedOnce()
+    public void StoredValuesAreRepairedSilentlyAndARunTimeEditIsReportedOnce()
     {
         string game = ExampleRun.NewGame();
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", "obbenex.bigscale.cfg"),
             "[FrameGeneration]\nMultiplier = 9\n[DLSS5]\nPasses = 0\nStrength = nan\n");
-        var run = ExampleRun.In(game, "frames 20; edit Upscaling.Mode Balanced; frames 1");
+        var run = ExampleRun.In(game,
+            "frames 20; edit Upscaling.Mode Balanced; frames 1; edit FrameGeneration.Multiplier 9; frames 1");
 
-        Assert.Single(run.Lines("invalid frame-generation multiplier '9'; using 6."));
-        Assert.Single(run.Lines("invalid Neural Rendering pass count '0'; using 1."));
-        Assert.Single(run.Lines("invalid Neural Rendering Strength 'NaN'; using 1."));
-        Assert.Contains("Multiplier = 6", run.Config);
+        Assert.DoesNotContain("invalid", run.Output.Substring(0, run.Output.IndexOf("> edit FrameGeneration")));
         Assert.Contains("Passes = 1", run.Config);
-        // Load publishes the native-log switch once; the one edit adds exactly one more.
-        Assert.Equal(2, run.Count("native: native log 0"));
+        Assert.Contains("Strength = 1", run.Config);
+        Assert.Single(run.Lines("invalid frame-generation multiplier '9'; using 6."));
+        Assert.Contains("Multiplier = 6", run.Config);
+        // Load publishes the native-log switch once; each edit adds exactly one more.
+        Assert.Equal(3, run.Count("native: native log 0"));
         Assert.Contains("NVIDIA DLSS Balanced: 1113x626 -> 1920x1080", run.Output);
     }
 
@@ -84,7 +85,7 @@ public class LoadSettingsShutdownTests
             "[Upscaling]\nUpscaler = Off\n");
         var run = ExampleRun.In(game, "frames 20; camera");
 
-        Assert.Single(run.Lines("Upscaler Off disables master and remembers DLSS."));
+        Assert.Empty(run.Lines("Upscaler Off disables master"));
         Assert.Contains("Upscaler = Dlss", run.Config);
         Assert.Matches(@"\[General\][^\[]*Enabled = false", run.Config);
         Assert.Contains("render 1920x1080, output 1920x1080", run.Output);
