@@ -243,9 +243,10 @@ internal sealed class RenderCoordinator
 
         if (upscalerChanged)
         {
-            // The bridge is told at the next post-processing call, also when the switch happens
-            // while disabled, so it never evaluates under an upscaler it was not switched to. The
-            // old upscaler's ranges say nothing about the new one.
+            // The bridge is told at the next post-processing call that records control packets,
+            // after re-enabling when the switch happens while disabled, so it never evaluates
+            // under an upscaler it was not switched to. The old upscaler's ranges say nothing
+            // about the new one.
             _switchPending = true;
             ForgetRanges();
             _plan.Reacquire($"switching to {UpscalingModes.ShortName(upscaler)}; probing it");
@@ -558,7 +559,7 @@ internal sealed class RenderCoordinator
         _plan.Fail(reason);
         if (!wasFaulted)
         {
-            _error("upscaling stopped: " + reason + "; the game's renderer returns at the next camera boundary.");
+            _error("upscaling stopped: " + reason.TrimEnd('.') + "; the game's renderer returns at the next camera boundary.");
         }
     }
 
@@ -1182,7 +1183,7 @@ internal sealed class RenderCoordinator
             for (int i = 0; i < count; i++)
             {
                 int eye = ViewIdentity.EyeForPacket(layout, i, multipassId);
-                if (_xrJitterFrame[eye] == frame && XrJitter.ExtentProblem(bounds.ActiveWidth, bounds.ActiveHeight,
+                if (_xrVerifiedFrame[eye] == frame && XrJitter.ExtentProblem(bounds.ActiveWidth, bounds.ActiveHeight,
                         _xrJitterBasisWidth[eye], _xrJitterBasisHeight[eye]) != JitterFrameProblem.None)
                 {
                     LogOnce("the reconstruction skips a frame whose eye jitter was computed for another extent.");
@@ -1303,7 +1304,7 @@ internal sealed class RenderCoordinator
                     pixelY = _jitterY;
                 }
             }
-            else if (_xrJitterFrame[eye] == frame)
+            else if (_xrVerifiedFrame[eye] == frame)
             {
                 pixelX = _xrJitterX[eye];
                 pixelY = _xrJitterY[eye];

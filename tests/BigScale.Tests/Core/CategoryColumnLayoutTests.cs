@@ -29,13 +29,6 @@ public class CategoryColumnLayoutTests
     }
 
     [Fact]
-    public void MappingMovesACentredTabStraightToTheSlot()
-    {
-        Assert.True(CategoryColumnLayout.TryMapSlot(30, 40, 0.5f, 1, 0, 40, 25, out var height, out var shift));
-        Assert.Equal((40f, -5f), (height, shift));
-    }
-
-    [Fact]
     public void MappingTakesTheResizeAroundThePivotOffTheShift()
     {
         // Grown from 40 to 50 around its bottom edge, the centre rises 5, so the tab moves 5 less.

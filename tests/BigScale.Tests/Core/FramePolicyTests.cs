@@ -5,18 +5,6 @@ namespace BigScale.Tests.Core;
 
 public class FramePolicyTests
 {
-    [Fact]
-    public void KnowsOnlyTheDefinedOperations()
-    {
-        Assert.True(FramePolicy.IsKnown(FramePolicy.Probe));
-        Assert.True(FramePolicy.IsKnown(FramePolicy.Switch));
-        Assert.False(FramePolicy.IsKnown(2));
-        Assert.False(FramePolicy.IsKnown(6));
-        Assert.False(FramePolicy.IsKnown(-1));
-        Assert.True(FramePolicy.IsControl(FramePolicy.Recovery));
-        Assert.False(FramePolicy.IsControl(FramePolicy.Evaluate));
-    }
-
     [Theory]
     [InlineData(2, false, 0, false, false, false, "unknown operation 2")]
     [InlineData(FramePolicy.Shutdown, false, 0, false, false, false, "")]

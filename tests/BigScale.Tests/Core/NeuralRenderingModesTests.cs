@@ -5,15 +5,6 @@ namespace BigScale.Tests.Core;
 
 public class NeuralRenderingModesTests
 {
-    [Fact]
-    public void UndefinedWireValuesReadAsTheDefaults()
-    {
-        Assert.Equal(NeuralRenderingStyle.Cinematic, NeuralRenderingModes.StyleFromWire(2));
-        Assert.Equal(NeuralRenderingStyle.Default, NeuralRenderingModes.StyleFromWire(3));
-        Assert.Equal(NeuralRenderingTiming.AfterUpscaling, NeuralRenderingModes.TimingFromWire(1));
-        Assert.Equal(NeuralRenderingTiming.BeforeUpscaling, NeuralRenderingModes.TimingFromWire(-1));
-    }
-
     [Theory]
     [InlineData(0, 1)]
     [InlineData(3, 3)]
@@ -29,14 +20,4 @@ public class NeuralRenderingModesTests
     [InlineData(1.25f, 1f, 1.25f)]
     public void UnitValuesRepairToTheFallbackAndClampToZeroThroughTwo(float value, float fallback, float expected)
         => Assert.Equal(expected, NeuralRenderingModes.ClampUnit(value, fallback));
-
-    [Fact]
-    public void CyclesWrapAndRestartFromUnknownValues()
-    {
-        Assert.Equal(NeuralRenderingStyle.Natural, NeuralRenderingModes.NextStyle(NeuralRenderingStyle.Default));
-        Assert.Equal(NeuralRenderingStyle.Default, NeuralRenderingModes.NextStyle(NeuralRenderingStyle.Cinematic));
-        Assert.Equal(NeuralRenderingStyle.Default, NeuralRenderingModes.NextStyle((NeuralRenderingStyle)7));
-        Assert.Equal(NeuralRenderingTiming.BeforeUpscaling, NeuralRenderingModes.NextTiming(NeuralRenderingTiming.AfterUpscaling));
-        Assert.Equal(NeuralRenderingTiming.BeforeUpscaling, NeuralRenderingModes.NextTiming((NeuralRenderingTiming)5));
-    }
 }

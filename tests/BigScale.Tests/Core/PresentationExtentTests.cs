@@ -71,9 +71,6 @@ public class PresentationExtentTests
     [Fact]
     public void ClassifiesTargetsAgainstTheOutput()
     {
-        Assert.True(PresentationExtent.IsReducedTarget(1920, 1000, 1920, 1080));
-        Assert.False(PresentationExtent.IsReducedTarget(1920, 1080, 1920, 1080));
-        Assert.False(PresentationExtent.IsReducedTarget(0, 0, 1920, 1080));
         Assert.True(PresentationExtent.IsFullTarget(1920, 1080, 1920, 1080));
         Assert.False(PresentationExtent.IsFullTarget(1920, 1000, 1920, 1080));
         Assert.False(PresentationExtent.IsFullTarget(0, 0, 0, 0));

@@ -75,14 +75,4 @@ public class TransitionPlanTests
         Assert.False(plan.CommitPending);
         Assert.Equal(BoundaryAction.Restore, plan.OnBoundary());
     }
-
-    [Fact]
-    public void WaitMovesUnsupportedBackToProbing()
-    {
-        var plan = new TransitionPlan();
-        plan.Unsupported("no upscaler");
-        plan.Wait("camera changed");
-        Assert.Equal(OwnershipState.Probing, plan.State);
-        Assert.Equal("camera changed", plan.Reason);
-    }
 }

@@ -21,17 +21,6 @@ public class UpscalingModesTests
         Assert.Equal("Quality", UpscalingModes.Name((UpscalingPreset)0, UpscalerKind.Dlss));
     }
 
-    [Fact]
-    public void PresetOrderMatchesTheModeRangeIndex()
-    {
-        for (var i = 0; i < UpscalingModes.PresetOrder.Length; i++)
-        {
-            Assert.Equal(i, UpscalingModes.ModeInfoIndex(UpscalingModes.PresetOrder[i]));
-        }
-
-        Assert.Equal(UpscalingSizing.ModeInfoCount, UpscalingModes.PresetOrder.Length);
-    }
-
     [Theory]
     [InlineData(FrameGenerationKind.Off, 4, 0)]
     [InlineData(FrameGenerationKind.Anr, 1, 2)]

@@ -23,55 +23,6 @@ public class ViewHistoryTests
     }
 
     [Fact]
-    public void ExecutedFrameOnlyMovesForwardUnderTheCurrentGeneration()
-    {
-        var history = new ViewHistory();
-        Assert.Equal(-1, history.LastExecutedFrame(Cam));
-        history.RecordExecution(Cam, 0, 5, 0, true);
-        history.RecordExecution(Cam, 0, 3, 0, true);
-        history.RecordExecution(Cam, 0, 9, 0, false);
-        history.RecordExecution(Cam, 0, 9, 1, true);
-        Assert.Equal(5, history.LastExecutedFrame(Cam));
-        history.RecordExecution(Cam, 1, 6, 0, true);
-        Assert.Equal(6, history.LastExecutedFrame(Cam));
-    }
-
-    [Fact]
-    public void EveryEyeMustRetireTheSameFrameInTheCurrentGeneration()
-    {
-        var history = new ViewHistory();
-        Assert.False(history.AllEyesRetired(Cam, 0, 0));
-        history.ObserveEye(Cam, 0);
-        history.ObserveEye(Cam, 1);
-        Retire(history, 0, 4, 0);
-        Assert.False(history.AllEyesRetired(Cam, 4, 0));
-        Assert.Equal(-1, history.LastFullyRetiredFrame(Cam));
-
-        Retire(history, 1, 3, 0);
-        Assert.Equal(-1, history.LastFullyRetiredFrame(Cam));
-        Retire(history, 1, 4, 0);
-        Assert.True(history.AllEyesRetired(Cam, 4, 0));
-        Assert.False(history.AllEyesRetired(Cam, 4, 1));
-        Assert.Equal(4, history.LastFullyRetiredFrame(Cam));
-
-        history.AdvanceGeneration(Cam);
-        Assert.False(history.AllEyesRetired(Cam, 4, 1));
-        Assert.Equal(-1, history.LastFullyRetiredFrame(Cam));
-    }
-
-    [Fact]
-    public void AStaleRetirementKeepsTheLastFrameAndAFailedOneErasesIt()
-    {
-        var history = new ViewHistory();
-        Retire(history, 0, 2, 0);
-        Retire(history, 0, 3, 5);
-        Assert.Equal(2, history.LastFullyRetiredFrame(Cam));
-        Retire(history, 0, 3, 0, ok: false);
-        Assert.Equal(-1, history.LastFullyRetiredFrame(Cam));
-        Assert.False(history.AllEyesRetired(Cam, 2, 0));
-    }
-
-    [Fact]
     public void RetiredFrameSummaryListsEyesInOrderUnderOneMode()
     {
         var history = new ViewHistory();

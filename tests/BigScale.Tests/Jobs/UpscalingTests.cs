@@ -76,6 +76,7 @@ public class UpscalingTests
         var run = ExampleRun.OnDevice(device, "frames 30; " + HudScript);
 
         Assert.Contains("UPSCALER: NVIDIA DLSS - " + hud, run.Output);
+        Assert.DoesNotContain(".;", run.Output);
         string camera = run.Lines("player camera:").Single();
         Assert.Contains("render 1920x1080", camera);
         Assert.Contains("renderScale 1.0000, msaa 4", camera);
