@@ -24,8 +24,6 @@ internal static class Program
         "options: --game <dir> --api <GraphicsDeviceType> -bigwalkvr-vr --companion <BigWalkVR|Big_Visuals> " +
         "--conflict <guid> --no-bridge --short-graphics --no-fps-display --without-shader <name>";
 
-    private static readonly List<BasePlugin> Loaded = new();
-
     private static int Main(string[] args)
     {
         string game = Path.Combine(Path.GetTempPath(), "bigscale-game-" + Environment.ProcessId);
@@ -122,7 +120,6 @@ internal static class Program
         var metadata = type.GetCustomAttribute<BepInPlugin>();
         var plugin = (BasePlugin)Activator.CreateInstance(type);
         Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
-        Loaded.Add(plugin);
         plugin.Load();
         return plugin;
     }

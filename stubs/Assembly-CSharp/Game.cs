@@ -1,8 +1,8 @@
 // Stand-in for the game itself: what its scenes and assets would hold, built in code when the
 // game starts (the render pipeline asset and shaders, then the gameplay scene: world manager,
-// cameras, players, the hold-TAB HUD, the settings menu, an event system), the player's actions
-// as plain calls on those objects, and read-outs of what the screen shows. Only the example and
-// the tests call it.
+// cameras, players, the global volume, the hold-TAB HUD, the settings menu, an event system), the
+// player's actions as plain calls on those objects, and read-outs of what the screen shows. Only
+// the example and the tests call it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -102,13 +102,9 @@ public static class Game
     /// <summary>Clicks the visible category tab with this label.</summary>
     public static bool PressTab(string label)
     {
-        foreach (RectTransform tab in Tabs())
-            if (string.Equals(LabelOf(tab), label, StringComparison.OrdinalIgnoreCase))
-            {
-                tab.GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
-                return true;
-            }
-        return false;
+        Button tab = FindTab(label);
+        tab?.OnPointerClick(new PointerEventData(EventSystem.current));
+        return tab != null;
     }
 
     /// <summary>Clicks the left or right arrow of the visible row with this caption.</summary>
@@ -163,11 +159,11 @@ public static class Game
         s_HeldSlider = null;
     }
 
-    /// <summary>Selects the row's slider, or its first selectable.</summary>
+    /// <summary>Selects the row's slider, or its first selectable, or else the category tab with this label.</summary>
     public static bool Select(string caption)
     {
         SettingsRow row = FindRow(caption);
-        Selectable target = row == null ? null : row.slider != null ? row.slider : row.FirstSelectable;
+        Selectable target = row == null ? FindTab(caption) : row.slider != null ? row.slider : row.FirstSelectable;
         if (target == null || EventSystem.current == null) return false;
         EventSystem.current.SetSelectedGameObject(target.gameObject);
         return true;
@@ -216,14 +212,15 @@ public static class Game
         return text.ToString();
     }
 
-    /// <summary>The category column, top to bottom by position: label, top and bottom edge.</summary>
+    /// <summary>The category column, top to bottom by position: label, top and bottom edge, the selected tab marked.</summary>
     public static string TabColumn()
     {
         var tabs = new List<(string Label, float Top, float Bottom)>();
         foreach (RectTransform tab in Tabs())
         {
             Rect area = WorldArea(tab);
-            tabs.Add((LabelOf(tab), area.yMax, area.yMin));
+            bool selected = tab.gameObject == EventSystem.current?.currentSelectedGameObject;
+            tabs.Add((LabelOf(tab) + (selected ? " [selected]" : ""), area.yMax, area.yMin));
         }
         tabs.Sort((a, b) => b.Top.CompareTo(a.Top));
         var text = new StringBuilder();
@@ -289,6 +286,7 @@ public static class Game
         var playerData = playerCamera.gameObject.AddComponent<UniversalAdditionalCameraData>();
         playerData.renderPostProcessing = true;
         playerData.antialiasing = AntialiasingMode.SubpixelMorphologicalAntiAliasing;
+        playerData.stopNaN = true;
         var uiCamera = new GameObject("UICamera").AddComponent<Camera>();
         uiCamera.transform.SetParent(rig.transform, false);
         uiCamera.depth = 1f;
@@ -301,6 +299,14 @@ public static class Game
 
         BuildPlayer("LocalPlayer", true, new Vector3(0f, 0f, 0f));
         BuildPlayer("RemotePlayer", false, new Vector3(2f, 0f, 4f));
+
+        // The scene's global volume, as the volume stack resolves it for every camera.
+        VolumeStack volume = VolumeManager.instance.stack;
+        volume.GetComponent<Bloom>().intensity.value = 0.5f;
+        volume.GetComponent<DepthOfField>().mode.value = DepthOfFieldMode.Gaussian;
+        volume.GetComponent<MotionBlur>().intensity.value = 0.3f;
+        volume.GetComponent<Vignette>().intensity.value = 0.25f;
+        volume.GetComponent<Tonemapping>().mode.value = TonemappingMode.ACES;
     }
 
     // A body (skinned, the game's skin shader), clothes (skinned, URP Lit), a head with two
@@ -407,6 +413,14 @@ public static class Game
             button.onClick.AddListener(new Action(() => s_Menu.SwapToCatagory(page)));
         }
         columnLayout.SetLayoutVertical();
+        // The tabs lead up and down the column to each other; its ends lead nowhere.
+        for (int i = 0; i < catagories.Length; i++)
+            catagories[i].catagoryButton.navigation = new Navigation
+            {
+                mode = Navigation.Mode.Explicit,
+                selectOnUp = i > 0 ? catagories[i - 1].catagoryButton : null,
+                selectOnDown = i < catagories.Length - 1 ? catagories[i + 1].catagoryButton : null,
+            };
         s_Menu.catagoryGeneral = catagories[0];
         s_Menu.catagoryInterface = catagories[1];
         s_Menu.catagoryAudio = catagories[2];
@@ -562,6 +576,13 @@ public static class Game
         for (int i = 0; i < s_Column.childCount; i++)
             if (s_Column.GetChild(i) is RectTransform tab && tab.gameObject.activeSelf && tab.GetComponent<Button>() != null)
                 yield return tab;
+    }
+
+    private static Button FindTab(string label)
+    {
+        foreach (RectTransform tab in Tabs())
+            if (string.Equals(LabelOf(tab), label, StringComparison.OrdinalIgnoreCase)) return tab.GetComponent<Button>();
+        return null;
     }
 
     private static string LabelOf(Component tab) => tab.GetComponentInChildren<TMP_Text>(true)?.text ?? "";

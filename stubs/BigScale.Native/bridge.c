@@ -284,14 +284,22 @@ static VrFgStatus vr;
 static int vr_enabled, vr_shut_down;
 static uint64_t vr_frames_since_enable;
 
-/* The device's limits, read at Initialize from BIGSCALE_STANDIN_DEVICE (the example's --device
- * option), e.g. "lacks=3,fault-after=40,queue-full-after=30": an upscaler kind the GPU has no
- * runtime for, the evaluation at which the GPU faults, the packet from which the queue stays
- * full. Unset, the device has none of them. */
+/* The device's limits, read at Initialize from the environment variable BIGSCALE_STANDIN_DEVICE,
+ * e.g. "lacks=3,fault-after=40,queue-full-after=30": an upscaler kind the GPU has no runtime for,
+ * the evaluation at which the GPU faults, the packet from which its one queue stays full (upscaling
+ * packets and frame-generation frames alike). Unset, the device has none of them. */
 static int device_lacks = -1;
 static unsigned device_fault_after, device_queue_full_after, device_packets;
 
 static void say(const char *format, ...) __attribute__((format(printf, 1, 2)));
+
+/* Counts one more packet against the queue's limit; 1 (said) once the queue is full. */
+static int queue_full(const char *what)
+{
+    if (device_queue_full_after == 0 || ++device_packets < device_queue_full_after) return 0;
+    say("%s rejected: the queue is full", what);
+    return 1;
+}
 
 static void say(const char *format, ...)
 {
@@ -888,11 +896,7 @@ void *BIGSCALE_QueueFrame(const Frame *frame)
         status.LastResult = status.LastError = ERROR_ABI_MISMATCH;
         say("packet rejected: abi %u size %u", frame->Abi, frame->Size);
     }
-    else if (device_queue_full_after > 0 && ++device_packets >= device_queue_full_after)
-    {
-        say("packet rejected: the queue is full");
-    }
-    else
+    else if (!queue_full("packet"))
     {
         for (int i = 0; i < QUEUE_SLOTS && packet == NULL; i++)
         {
@@ -1085,7 +1089,7 @@ void *BIGSCALE_FG_SubmitFrame(const FgFrame *frame)
         fg_fail(ERROR_MISSING_RESOURCE, frame->Depth == NULL ? "frame without depth"
             : "frame without motion vectors");
     }
-    else
+    else if (!queue_full("FG frame"))
     {
         for (int i = 0; i < FG_QUEUE_SLOTS && packet == NULL; i++)
         {

@@ -132,13 +132,9 @@ namespace UnityEngine.Rendering
             ColorEncoding = 2,
         }
 
-        /// <summary>What the HDR display reports about its luminance range.</summary>
+        /// <summary>What an HDR display reports; no display of the game outputs HDR.</summary>
         public struct HDRDisplayInformation
         {
-            public int maxFullFrameToneMapLuminance;
-            public int maxToneMapLuminance;
-            public int minToneMapLuminance;
-            public float paperWhiteNits;
         }
     }
 }

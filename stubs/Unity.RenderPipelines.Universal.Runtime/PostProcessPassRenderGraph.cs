@@ -1,9 +1,10 @@
 // Stand-in for URP's render-graph post-processing (PostProcessPassRenderGraph). The stock
 // RenderPostProcessingRenderGraph reads the volume stack and runs the effects that are active
-// (stop-NaN, SMAA, depth of field, motion blur, Panini projection, bloom), sets the uber
-// material up (lens distortion, chromatic aberration, vignette, grain, dithering, sRGB and HDR
-// output) and records the uber pass into the post-processing target. Each effect records a real
-// unsafe pass that draws into a new texture; the uber material's keywords follow the volumes.
+// (stop-NaN, SMAA, Gaussian depth of field, camera motion blur, bloom), sets the uber material up
+// (lens distortion, chromatic aberration, vignette, grain, dithering) and records the uber pass
+// into the post-processing target. Each effect records a real unsafe pass that draws into a new
+// texture; the uber material's keywords follow the volumes. The game's scene turns on no Panini
+// projection and no HDR output, so those are not modelled.
 using System;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime;
@@ -31,7 +32,6 @@ namespace UnityEngine.Rendering.Universal
             public Material gaussianDepthOfFieldCoC = StandInShaders.Material("Hidden/Universal Render Pipeline/GaussianDepthOfFieldCoC");
             public Material bokehDepthOfField = StandInShaders.Material("Hidden/Universal Render Pipeline/BokehDepthOfField");
             public Material motionBlur = StandInShaders.Material("Hidden/Universal Render Pipeline/CameraMotionBlur");
-            public Material paniniProjection = StandInShaders.Material("Hidden/Universal Render Pipeline/PaniniProjection");
             public Material bloom = StandInShaders.Material("Hidden/Universal Render Pipeline/Bloom");
             public Material uber = StandInShaders.Material("Hidden/Universal Render Pipeline/UberPost");
             public Material finalPass = StandInShaders.Material("Hidden/Universal Render Pipeline/FinalPost");
@@ -138,19 +138,10 @@ namespace UnityEngine.Rendering.Universal
                 RenderDoF(renderGraph, resourceData, cameraData, ref current, ref target);
                 current = target;
             }
-            bool motionBlur = m_MotionBlur.IsActive() && !isSceneView;
-            if (motionBlur && m_MotionBlur.mode.value == MotionBlurMode.CameraAndObjects)
-                motionBlur = ScriptableRenderer.current is { } renderer && renderer.SupportsMotionVectors();
-            if (motionBlur)
+            if (m_MotionBlur.IsActive() && !isSceneView)
             {
                 TextureHandle target = current;
                 RenderMotionBlur(renderGraph, resourceData, cameraData, ref current, ref target);
-                current = target;
-            }
-            if (m_PaniniProjection.IsActive() && !isSceneView)
-            {
-                TextureHandle target = current;
-                RenderPaniniProjection(renderGraph, cameraData.camera, ref current, ref target);
                 current = target;
             }
 
@@ -168,25 +159,11 @@ namespace UnityEngine.Rendering.Universal
             SetupVignette(material, cameraData.xr, sourceDesc.width, sourceDesc.height);
             SetupGrain(cameraData, material);
             SetupDithering(cameraData, material);
-            if (RequireSRGBConversionBlitToBackBuffer(cameraData.requireSrgbConversion))
-                CoreUtils.SetKeyword(material, ShaderKeywordStrings.LinearToSRGBConversion, true);
-            if (m_UseFastSRGBLinearConversion)
-                CoreUtils.SetKeyword(material, ShaderKeywordStrings.UseFastSRGBLinearConversion, true);
-            bool requireHDROutput = RequireHDROutput(cameraData);
-            if (requireHDROutput)
-            {
-                HDROutputUtils.Operation operations = !m_HasFinalPass && m_EnableColorEncodingIfNeeded
-                    ? HDROutputUtils.Operation.ColorEncoding
-                    : HDROutputUtils.Operation.None;
-                SetupHDROutput(cameraData.hdrDisplayInformation, cameraData.hdrDisplayColorGamut, material, operations, cameraData.rendersOverlayUI);
-                Rect pixelRect = cameraData.pixelRect;
-                RenderingUtils.SetupOffscreenUIViewportParams(material, ref pixelRect, resourceData.isActiveTargetBackBuffer);
-            }
             ScriptableRenderPass.GetActiveDebugHandler(cameraData)?.UpdateShaderGlobalPropertiesForFinalValidationPass(
                 renderGraph, cameraData, !m_HasFinalPass && !resolveToDebugScreen);
 
             RenderUberPost(renderGraph, frameData, cameraData, postProcessingData, ref current, ref postProcessingTarget,
-                ref lutTexture, ref bloomTexture, ref overlayUITexture, requireHDROutput, cameraData.isAlphaOutputEnabled);
+                ref lutTexture, ref bloomTexture, ref overlayUITexture, false, cameraData.isAlphaOutputEnabled);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -213,13 +190,6 @@ namespace UnityEngine.Rendering.Universal
             ref TextureHandle source, ref TextureHandle destination)
         {
             destination = CreateLike(renderGraph, source, "_DoFTarget", 1);
-            if (m_DepthOfField.mode.value != DepthOfFieldMode.Gaussian)
-            {
-                FullscreenBlit.Record(renderGraph, "Bokeh Depth of Field", source, destination, m_Materials.bokehDepthOfField,
-                    default, false, resourceData.cameraDepthTexture);
-                return;
-            }
-
             const int downsample = 2;
             IUnsafeRenderGraphBuilder builder = renderGraph.AddUnsafePass<DoFGaussianPassData>("Gaussian Depth of Field", out DoFGaussianPassData data);
             try
@@ -286,14 +256,10 @@ namespace UnityEngine.Rendering.Universal
                 objects ? resourceData.motionVectorColor : TextureHandle.nullHandle);
         }
 
+        /// <summary>Not modelled: no volume of the game turns Panini projection on.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderPaniniProjection(RenderGraph renderGraph, Camera camera, ref TextureHandle source, ref TextureHandle destination)
         {
-            Material material = m_Materials.paniniProjection;
-            material.SetFloat("_Distance", m_PaniniProjection.distance.value);
-            material.SetFloat("_FieldOfView", camera.fieldOfView);
-            destination = CreateLike(renderGraph, source, "_PaniniProjectionTarget", 1);
-            FullscreenBlit.Record(renderGraph, "Panini Projection", source, destination, material);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -365,15 +331,11 @@ namespace UnityEngine.Rendering.Universal
 
         public static bool RequireHDROutput(UniversalCameraData cameraData) => cameraData.isHDROutputActive;
 
+        /// <summary>Not modelled: no display of the game outputs HDR.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetupHDROutput(HDROutputUtils.HDRDisplayInformation hdrDisplayInformation, ColorGamut hdrDisplayColorGamut,
             Material material, HDROutputUtils.Operation hdrOperations, bool rendersOverlayUI)
         {
-            material.SetFloat("_HDR_PaperWhite", hdrDisplayInformation.paperWhiteNits);
-            material.SetFloat("_HDR_MaxLuminance", hdrDisplayInformation.maxToneMapLuminance);
-            CoreUtils.SetKeyword(material, "_HDR_REC2020", hdrDisplayColorGamut == ColorGamut.Rec2020);
-            CoreUtils.SetKeyword(material, "_HDR_ENCODING", (hdrOperations & HDROutputUtils.Operation.ColorEncoding) != 0);
-            CoreUtils.SetKeyword(material, "_HDR_OVERLAY", rendersOverlayUI);
         }
 
         /// <summary>Tonemaps and grades the source (adding bloom when given) into the destination.</summary>

@@ -30,11 +30,9 @@ namespace UnityEngine.Rendering.Universal
 
     public static class RenderingUtils
     {
-        /// <summary>Where the UI lands in the target: the camera's pixel rect, flipped for the back buffer.</summary>
+        /// <summary>Not modelled: it serves HDR output only, which no display of the game has.</summary>
         public static void SetupOffscreenUIViewportParams(Material material, ref Rect pixelRect, bool isRenderToBackBufferTarget)
         {
-            float y = isRenderToBackBufferTarget ? pixelRect.y : 0f;
-            material.SetColor("_OffscreenUIViewportParams", new Color(pixelRect.x, y, pixelRect.width, pixelRect.height));
         }
     }
 

@@ -169,7 +169,6 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<int, object> m_Values = new();
         private readonly HashSet<string> m_DisabledPasses = new(StringComparer.OrdinalIgnoreCase);
         private List<string> m_Keywords = new();
         private int m_RenderQueue = -1;
@@ -203,9 +202,14 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => shader.HasProperty(Shader.PropertyToID(name));
 
-        public void SetFloat(string name, float value) => m_Values[Shader.PropertyToID(name)] = value;
+        /// <summary>The stand-in GPU draws nothing, so no property value is kept.</summary>
+        public void SetFloat(string name, float value)
+        {
+        }
 
-        public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
+        public void SetColor(string name, Color value)
+        {
+        }
 
         public int FindPass(string passName) => shader.FindPass(passName);
 
@@ -246,7 +250,6 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         private RenderTextureDescriptor m_Descriptor;
-        [NonSerialized] private bool m_Created;
 
         public RenderTexture(RenderTextureDescriptor desc)
         {
@@ -282,16 +285,12 @@ namespace UnityEngine
         public bool Create()
         {
             if (m_Destroyed || width <= 0 || height <= 0) return false;
-            m_Created = true;
             GetNativeTexturePtr();
             return true;
         }
 
-        public bool IsCreated() => m_Created;
-
         public void Release()
         {
-            m_Created = false;
             ReleaseNative();
         }
 

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    /// <summary>How a selectable finds its neighbours (a class here, as the interop layer shows it).</summary>
+    /// <summary>How a selectable finds its neighbours (a class here, as the interop layer shows the value type).</summary>
     public class Navigation : Il2CppSystem.Object
     {
         public enum Mode
@@ -27,19 +27,20 @@ namespace UnityEngine.UI
         public Mode mode { get; set; } = Mode.Automatic;
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
+
+        internal Navigation Copy() => new() { mode = mode, selectOnUp = selectOnUp, selectOnDown = selectOnDown };
     }
 
     public class Selectable : MonoBehaviour
     {
         private Navigation m_Navigation = new();
         private bool m_Interactable = true;
-        [NonSerialized] private bool m_PointerDown;
-        [NonSerialized] private bool m_HasSelection;
 
+        /// <summary>A value type in the game: reading it hands out a copy, and writing it stores one.</summary>
         public Navigation navigation
         {
-            get => m_Navigation;
-            set => m_Navigation = value;
+            get => m_Navigation.Copy();
+            set => m_Navigation = value.Copy();
         }
 
         public bool interactable
@@ -53,25 +54,21 @@ namespace UnityEngine.UI
         public virtual void OnPointerDown(PointerEventData eventData)
         {
             if (!IsInteractable()) return;
-            m_PointerDown = true;
             eventData.eventSystem?.SetSelectedGameObject(gameObject, eventData);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnPointerUp(PointerEventData eventData)
         {
-            m_PointerDown = false;
         }
 
         public virtual void OnSelect(BaseEventData eventData)
         {
-            m_HasSelection = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void OnDeselect(BaseEventData eventData)
         {
-            m_HasSelection = false;
         }
 
         /// <summary>Up and down follow the explicit navigation to the next selectable.</summary>
@@ -87,10 +84,6 @@ namespace UnityEngine.UI
             if (next != null && next.IsInteractable())
                 eventData.eventSystem?.SetSelectedGameObject(next.gameObject, eventData);
         }
-
-        protected bool IsPressed() => m_PointerDown && IsInteractable();
-
-        protected bool hasSelection => m_HasSelection;
     }
 
     public class Button : Selectable

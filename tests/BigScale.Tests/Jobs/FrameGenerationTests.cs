@@ -59,6 +59,21 @@ public class FrameGenerationTests
     }
 
     [Fact]
+    public void FramesTheFullQueueRefusesAreSkippedWithoutAReport()
+    {
+        // Without a DLSS runtime on the device, frame generation alone fills its one queue.
+        var run = ExampleRun.OnDevice("lacks=1,queue-full-after=20",
+            "edit FrameGeneration.Provider Nvidia; frames 60; " + Hud + "; quit");
+
+        Assert.Contains("native: FG frame rejected: the queue is full", run.Output);
+        Assert.DoesNotContain("frame-generation bridge rejected", run.Output);
+        // Frame generation stays on, but nothing more is generated once the queue is full.
+        Assert.Contains("\"60/0 FPS\"", run.Output);
+        Assert.Contains("FG: NVIDIA - 2x - Active", run.Output);
+        Assert.Contains("rendered=18 generated=18", run.Lines("native: FG shutdown").Single());
+    }
+
+    [Fact]
     public void AProviderOfTheOtherFamilyNeedsARestart()
     {
         var run = ExampleRun.Start("edit FrameGeneration.Provider Anr; frames 60; " +

@@ -94,8 +94,9 @@ public class LoadSettingsShutdownTests
     [Fact]
     public void QuitHandsEverythingBackOnceAndUnloadAddsNothing()
     {
-        var run = ExampleRun.Start(
-            "frames 30; settings; frames 2; hold-tab; frames 20; quit; frames 1; camera; hud; tabs; unload");
+        var run = ExampleRun.Start("frames 30; settings; frames 2; select Graphics; move Down; tabs; hold-tab; " +
+            "frames 20; quit; frames 1; camera; hud; tabs; unload; select Graphics; move Down; tabs; " +
+            "select Display; move Up; tabs");
 
         Assert.Single(run.Lines("BigScale shut down: hooks removed"));
         Assert.Single(run.Lines("native: shutdown requested"));
@@ -109,5 +110,9 @@ public class LoadSettingsShutdownTests
         string afterQuit = run.Output.Substring(run.Output.IndexOf("> quit"));
         Assert.DoesNotContain("UPSCALER:", afterQuit);
         Assert.DoesNotContain("Upscaling", afterQuit.Substring(afterQuit.IndexOf("> tabs")));
+        // The column leads through the Upscaling tab while it is there; the game's own navigation
+        // of the stock tabs is back after the unload.
+        Assert.Equal(new[] { "Upscaling", "Display", "Graphics" },
+            run.Lines(" [selected]").Select(line => line.Split(" [")[0]));
     }
 }

@@ -22,7 +22,8 @@ public class UpscalingTests
         // The stock post-processing is replaced: its effects run around the reconstruction, and
         // the uber post writes the full-size target.
         Assert.Contains("stock post-processing False, uber post wrote the target True", camera);
-        Assert.Contains("BigScale.Reconstruction, Uber Post", camera);
+        Assert.Contains("BigScale.PostFXSetup, Stop NaNs, Gaussian Depth of Field, BigScale.Reconstruction, " +
+            "Motion Blur, Bloom, Uber Post, Final Blit", camera);
         string[] evaluations = run.Lines("native: evaluate ");
         Assert.True(evaluations.Length > 20);
         Assert.All(evaluations, line => Assert.Contains(
@@ -49,7 +50,7 @@ public class UpscalingTests
         Assert.Contains("renderScale 1.0000, msaa 4", camera);
         // The camera's own anti-aliasing and post-processing are back.
         Assert.Contains("stock post-processing True", camera);
-        Assert.Contains("SMAA", camera);
+        Assert.Contains("Stop NaNs, SMAA, Gaussian Depth of Field, Motion Blur, Bloom, Uber Post, Final Blit", camera);
     }
 
     [Fact]
