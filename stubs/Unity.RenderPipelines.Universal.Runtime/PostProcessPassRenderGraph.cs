@@ -288,17 +288,13 @@ namespace UnityEngine.Rendering.Universal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetupLensDistortion(Material material, bool isSceneView)
         {
-            bool on = m_LensDistortion.IsActive() && !isSceneView;
-            CoreUtils.SetKeyword(material, "_DISTORTION", on);
-            if (on) material.SetFloat("_Distortion_Intensity", m_LensDistortion.intensity.value);
+            CoreUtils.SetKeyword(material, "_DISTORTION", m_LensDistortion.IsActive() && !isSceneView);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetupChromaticAberration(Material material)
         {
-            bool on = m_ChromaticAberration.IsActive();
-            CoreUtils.SetKeyword(material, "_CHROMATIC_ABERRATION", on);
-            if (on) material.SetFloat("_Chroma_Params", m_ChromaticAberration.intensity.value * 0.05f);
+            CoreUtils.SetKeyword(material, "_CHROMATIC_ABERRATION", m_ChromaticAberration.IsActive());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -313,17 +309,13 @@ namespace UnityEngine.Rendering.Universal
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetupGrain(UniversalCameraData cameraData, Material material)
         {
-            bool on = m_FilmGrain.IsActive() && !cameraData.isSceneViewCamera;
-            CoreUtils.SetKeyword(material, "_FILM_GRAIN", on);
-            if (on) material.SetFloat("_Grain_Intensity", m_FilmGrain.intensity.value);
+            CoreUtils.SetKeyword(material, "_FILM_GRAIN", m_FilmGrain.IsActive() && !cameraData.isSceneViewCamera);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetupDithering(UniversalCameraData cameraData, Material material)
         {
             CoreUtils.SetKeyword(material, "_DITHERING", cameraData.isDitheringEnabled);
-            // The noise pattern moves every frame.
-            if (cameraData.isDitheringEnabled) material.SetFloat("_Dithering_Phase", Time.frameCount % 64);
         }
 
         public bool RequireSRGBConversionBlitToBackBuffer(bool requireSrgbConversion) =>

@@ -150,20 +150,11 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class ColorLookup : VolumeComponent
     {
-        public VolumeParameter<Texture> texture = new(null);
-        public VolumeParameter<float> contribution = new(0f);
-
-        public override bool IsActive() => active && texture.value != null && contribution.value > 0f;
     }
 
     public sealed class ColorAdjustments : VolumeComponent
     {
         public VolumeParameter<float> postExposure = new(0f);
-        public VolumeParameter<float> contrast = new(0f);
-        public VolumeParameter<float> saturation = new(0f);
-
-        public override bool IsActive() =>
-            active && (postExposure.value != 0f || contrast.value != 0f || saturation.value != 0f);
     }
 
     public sealed class Tonemapping : VolumeComponent
