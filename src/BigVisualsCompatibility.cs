@@ -128,12 +128,14 @@ internal sealed class BigVisualsCompatibility
             _status = $"Big Visuals compatibility interception unavailable: {ex.Message}";
             Log.LogWarning(_status);
             DeferScaleWrites = false;
+            _resolutionFailed = true;
             return false;
         }
 
-        // Installed needs at least one patched setter; with none, later Initialize calls repeat
-        // the method lookups and leave Installed false.
+        // Installed needs at least one patched setter; with none, IsReady still turns true so
+        // the lookups are not repeated.
         Installed = patched > 0;
+        _resolutionFailed = !Installed;
         _status = Installed
             ? $"Big Visuals compatibility active ({patched} method(s) intercepted); " +
               "its shadows, LOD, anisotropy and FOV remain untouched."

@@ -797,8 +797,9 @@ internal sealed class FrameGenerationCoordinator
             : status.ActiveProvider != NativeFgState.Off
                 ? (BigScale.Core.FrameGenerationKind)status.ActiveProvider
                 : requested;
-        // Native's active multiplier wins; otherwise the requested value.
-        var activeMultiplier = status.ActiveMultiplier >= 1u
+        // Native's active multiplier wins once it generates (2 or more); otherwise the requested
+        // value.
+        var activeMultiplier = status.ActiveMultiplier >= 2u
             ? (int)status.ActiveMultiplier
             : effective;
         // Terminal states are reported ahead of the settings-open state.

@@ -173,16 +173,18 @@ internal sealed class GraphicsOwnership
             return false;
         }
 
-        Apply(asset, camera, additional, scale, ownScale, useUrpTemporalAA);
-        // The log reports one cause: camera drift first, then scale, then MSAA.
-        _log(aaDrift
+        // The log reports one cause: camera drift first, then scale, then MSAA. It is composed
+        // before Apply so it shows the drifted values.
+        var message = aaDrift
                  ? $"camera {camera.name} drifted to aa={additional.antialiasing} " +
                    $"depth={additional.requiresDepthTexture} post={additional.renderPostProcessing} " +
                    $"dynamicResolution={camera.allowDynamicResolution}; reasserted the owned requests."
                  : scaleDrift
                      ? $"the scene drifted to scale={currentScale:F4} msaa={currentMsaa}; " +
                        $"reasserted scale={scale:F4} msaa=1."
-                     : $"the scene drifted to msaa={currentMsaa}; reasserted msaa=1.");
+                     : $"the scene drifted to msaa={currentMsaa}; reasserted msaa=1.";
+        Apply(asset, camera, additional, scale, ownScale, useUrpTemporalAA);
+        _log(message);
         return true;
     }
 

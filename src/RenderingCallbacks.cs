@@ -245,10 +245,11 @@ internal sealed class RenderingCallbacks
 
         var apply = AccessTools.Method(typeof(RenderingCallbacks), nameof(ApplyXrProjection));
         // The unchanged GPU projection is already on the stack after the GL call; loading argument
-        // 1 (eye index) and argument 2 (camera) of the static ReadEye, then calling
+        // 1 (eye index) and argument 2 (camera) of the instance method ReadEye, then calling
         // ApplyXrProjection, replaces it with the returned matrix before the original code stores
-        // it. This relies on ReadEye being static, so argument 0 is the int eye, as the signature
-        // check in InstallVrJitter requires.
+        // it. This relies on ReadEye being an instance method, so argument 0 is the stereo state
+        // and the int eye and camera follow in the order the signature check in InstallVrJitter
+        // requires.
         list.Insert(callIndex + 1, new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1));
         list.Insert(callIndex + 2, new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_2));
         list.Insert(callIndex + 3, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, apply));

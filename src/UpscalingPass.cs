@@ -62,9 +62,9 @@ internal sealed class UpscalingPass
             int count;
             lock (Owner._gate)
             {
-                // A lease released by the recording's own catch, or already drained, has nothing
-                // to send.
-                if (!Busy || Count <= 0)
+                // A lease released by the recording's own catch, already drained, or abandoned
+                // and leased again since the check above, has nothing of this recording to send.
+                if (data.downsample != Generation || !Busy || Count <= 0)
                 {
                     return;
                 }
@@ -100,6 +100,11 @@ internal sealed class UpscalingPass
                         output != null,
                         out var shortfall))
                 {
+                    // None of the frames is queued, so their output resources are released here.
+                    for (int i = 0; i < count; i++)
+                    {
+                        Output?.Completed(payload[i].ResourceTag);
+                    }
                     Failure?.Invoke(
                         $"packet rejected before the native bridge: {shortfall} missing " +
                         $"(operation {operation}, camera {first.CameraId}).");
@@ -267,6 +272,12 @@ internal sealed class UpscalingPass
                         // what RecordSwitch handed its caller.
                         _abandonedGenerations[_abandonedCount] = lease.Generation;
                         _abandonedCount++;
+                    }
+                    // The recording's frames were never queued, so their output resources are
+                    // released here.
+                    for (int i = 0; i < lease.Count; i++)
+                    {
+                        _output?.Completed(lease.Frames[i].ResourceTag);
                     }
                     // A new generation for whatever reuses the lease: an execution still
                     // queued for the old recording then sees a mismatch and discards it.

@@ -148,13 +148,12 @@ public sealed class TransitionPlan
             return;
         }
 
-        // A failure or a kill switch keeps its own reason.
-        if (State is OwnershipState.Disabled or OwnershipState.Faulted)
+        // A failure, a kill switch or an unsupported answer keeps its own reason.
+        if (State is OwnershipState.Disabled or OwnershipState.Faulted or OwnershipState.Unsupported)
         {
             return;
         }
 
-        // Unsupported is not guarded here, so a Wait moves it back to Probing with the new reason.
         State = OwnershipState.Probing;
         Reason = reason;
     }

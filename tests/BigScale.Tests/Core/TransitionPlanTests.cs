@@ -46,6 +46,14 @@ public class TransitionPlanTests
         Assert.Equal(OwnershipState.Faulted, plan.State);
         Assert.Equal("device lost", plan.Reason);
         Assert.Equal(BoundaryAction.None, plan.OnBoundary());
+
+        // Unsupported is terminal too: a wait for a camera does not reopen the commit.
+        plan = new TransitionPlan();
+        plan.Unsupported("mode unsupported");
+        plan.Wait("waiting for a supported camera");
+        plan.RequestCommit();
+        Assert.Equal(OwnershipState.Unsupported, plan.State);
+        Assert.False(plan.TryBeginCommit());
     }
 
     [Fact]
