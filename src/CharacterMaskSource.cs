@@ -208,7 +208,7 @@ internal sealed class CharacterMaskSource : IDisposable
     /// The effective scheduling rule:
     /// <code>
     /// DLSS5Enabled.Value &amp;&amp; DLSS5MasterEnabled.Value &amp;&amp;
-    ///  (int)Upscaler.Value != 0 &amp;&amp; DLSS5CharacterMask.Value
+    ///  Upscaler.Value != UpscalerKind.Off &amp;&amp; DLSS5CharacterMask.Value
     /// </code>
     /// </summary>
     private bool EffectivelyEnabled()
@@ -219,7 +219,7 @@ internal sealed class CharacterMaskSource : IDisposable
             // than fail each frame.
             return _settings.DLSS5Enabled.Value
                 && _settings.DLSS5MasterEnabled.Value
-                && (int)_settings.Upscaler.Value != 0
+                && _settings.Upscaler.Value != UpscalerKind.Off
                 && _settings.DLSS5CharacterMask.Value;
         }
         catch (Exception)

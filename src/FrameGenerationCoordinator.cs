@@ -283,7 +283,7 @@ internal sealed class FrameGenerationCoordinator
 
             var configuration = new NativeFg.Config
             {
-                Abi = 7u,
+                Abi = NativeFg.AbiVersion,
                 Size = (uint)NativeFg.ConfigSize,
                 Provider = providerValue,
                 Generation = _generation,
@@ -309,7 +309,7 @@ internal sealed class FrameGenerationCoordinator
             _lastRequested = requestedValue;
             _lastRequestedKind = requested;
             HudLine = UpscalingStatus.FrameGeneration(
-                "Unsupported", requested, 1, "status unavailable");
+                UpscalingStatus.FgUnsupported, requested, 1, "status unavailable");
             return;
         }
         _hasStatus = true;
@@ -747,12 +747,13 @@ internal sealed class FrameGenerationCoordinator
     private string ComposeUnavailable(BigScale.Core.FrameGenerationKind requested)
     {
         if (_xr != 0 || VrState.Active)
-            return UpscalingStatus.FrameGeneration("Disabled in VR",
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgVrDisabled,
                 BigScale.Core.FrameGenerationKind.Off, 1, "");
         if (requested == BigScale.Core.FrameGenerationKind.Off)
-            return UpscalingStatus.FrameGeneration("Off",
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgOff,
                 BigScale.Core.FrameGenerationKind.Off, 1, "");
-        return UpscalingStatus.FrameGeneration("Unsupported", requested, Math.Max(2, _effectiveMultiplier),
+        return UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported, requested,
+            Math.Max(2, _effectiveMultiplier),
             _unavailable ?? "the frame-generation transport is unavailable");
     }
 
@@ -764,30 +765,31 @@ internal sealed class FrameGenerationCoordinator
     private string Compose(NativeFg.Status status, BigScale.Core.FrameGenerationKind requested, bool settingsOpen)
     {
         if (_xr != 0 || VrState.Active)
-            return UpscalingStatus.FrameGeneration("Disabled in VR",
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgVrDisabled,
                 BigScale.Core.FrameGenerationKind.Off, 1, "");
         if (requested == BigScale.Core.FrameGenerationKind.Off)
-            return UpscalingStatus.FrameGeneration("Off",
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgOff,
                 BigScale.Core.FrameGenerationKind.Off, 1, "");
         var effective = Math.Max(2, _effectiveMultiplier);
         if (RestartFor(in status, requested))
             return UpscalingStatus.FrameGeneration(
-                "Restart required", requested, effective,
+                UpscalingStatus.FgRestart, requested, effective,
                 "restart the game to switch between ANR and other frame-generation providers");
         if (_sceneSuspended)
-            return UpscalingStatus.FrameGeneration("Suspended", requested, effective,
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgSuspended, requested, effective,
                 "waiting for a new camera");
         if (_unavailable != null)
-            return UpscalingStatus.FrameGeneration("Unsupported", requested, effective, _unavailable);
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported, requested, effective, _unavailable);
         if (_captureFailure != null)
-            return UpscalingStatus.FrameGeneration("Faulted", requested, effective, _captureFailure);
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgFaulted, requested, effective, _captureFailure);
         if (_nativeFault != null)
-            return UpscalingStatus.FrameGeneration(_nativeFaultUnsupported ? "Unsupported" : "Faulted",
+            return UpscalingStatus.FrameGeneration(
+                _nativeFaultUnsupported ? UpscalingStatus.FgUnsupported : UpscalingStatus.FgFaulted,
                 requested, effective, _nativeFault);
 
         // Gameplay absence overrides the transport's own state.
         if (!_gameplayActive)
-            return UpscalingStatus.FrameGeneration("Suspended", requested, effective,
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgSuspended, requested, effective,
                 "waiting for gameplay");
 
         var reason = status.ReasonText();
@@ -804,12 +806,12 @@ internal sealed class FrameGenerationCoordinator
             : effective;
         // Terminal states are reported ahead of the settings-open state.
         if (status.State == NativeFgState.Faulted)
-            return UpscalingStatus.FrameGeneration("Faulted", detail, activeMultiplier, reason);
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgFaulted, detail, activeMultiplier, reason);
         if (status.State == NativeFgState.Unsupported)
-            return UpscalingStatus.FrameGeneration("Unsupported", detail, activeMultiplier, reason);
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported, detail, activeMultiplier, reason);
 
         if (settingsOpen)
-            return UpscalingStatus.FrameGeneration("Suspended", detail, activeMultiplier,
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgSuspended, detail, activeMultiplier,
                 "settings open");
 
         switch (status.State)
@@ -818,21 +820,21 @@ internal sealed class FrameGenerationCoordinator
                 // The state is not shown as Active until the activity tracker has seen generated
                 // presents for this generation and request.
                 return confirmed
-                    ? UpscalingStatus.FrameGeneration("Active", detail, activeMultiplier, "")
-                    : UpscalingStatus.FrameGeneration("Waiting", requested, effective,
+                    ? UpscalingStatus.FrameGeneration(UpscalingStatus.FgActive, detail, activeMultiplier, "")
+                    : UpscalingStatus.FrameGeneration(UpscalingStatus.FgWaiting, requested, effective,
                         "waiting for a generated frame");
             case NativeFgState.Suspended:
-                return UpscalingStatus.FrameGeneration("Suspended", detail, activeMultiplier,
+                return UpscalingStatus.FrameGeneration(UpscalingStatus.FgSuspended, detail, activeMultiplier,
                     reason.Length > 0 ? reason : "suspended");
             case NativeFgState.Faulted:
-                return UpscalingStatus.FrameGeneration("Faulted", detail, activeMultiplier, reason);
+                return UpscalingStatus.FrameGeneration(UpscalingStatus.FgFaulted, detail, activeMultiplier, reason);
             case NativeFgState.Unsupported:
-                return UpscalingStatus.FrameGeneration("Unsupported", detail, activeMultiplier, reason);
+                return UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported, detail, activeMultiplier, reason);
             case NativeFgState.Off:
-                return UpscalingStatus.FrameGeneration("Off",
+                return UpscalingStatus.FrameGeneration(UpscalingStatus.FgOff,
                     BigScale.Core.FrameGenerationKind.Off, 1, "");
             default:
-                return UpscalingStatus.FrameGeneration("Waiting", detail, activeMultiplier, reason);
+                return UpscalingStatus.FrameGeneration(UpscalingStatus.FgWaiting, detail, activeMultiplier, reason);
         }
     }
 
@@ -1152,7 +1154,7 @@ internal sealed class FrameGenerationCoordinator
 
         var frame = new NativeFg.Frame
         {
-            Abi = 7u,
+            Abi = NativeFg.AbiVersion,
             Size = (uint)NativeFg.FrameSize,
             Generation = _scopeGeneration,
             CameraId = cameraId,
@@ -1165,8 +1167,8 @@ internal sealed class FrameGenerationCoordinator
             MotionWidth = motionDescriptor.width,
             MotionHeight = motionDescriptor.height,
             PresentId = _presentId,
-            Flags = (geometry.ReversedDepth ? 1u : 0u)
-                  | (freshHistory ? 2u : 0u),
+            Flags = (geometry.ReversedDepth ? NativeFg.FlagReversedDepth : 0u)
+                  | (freshHistory ? NativeFg.FlagReset : 0u),
             JitterX = _scopeJitter.m03 * geometry.RenderWidth * 0.5f,
             JitterY = -_scopeJitter.m13 * geometry.RenderHeight * 0.5f,
             DeltaMilliseconds = Time.unscaledDeltaTime * 1000f,

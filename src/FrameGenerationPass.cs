@@ -314,7 +314,7 @@ internal sealed class FrameGenerationPass
                     frame.Hudless = boundHudless ? IntPtr.Zero : Resolve(data.sourceTexture);
                     if (boundHudless)
                     {
-                        frame.Flags |= 4u;
+                        frame.Flags |= NativeFg.FlagBoundRenderTarget;
                     }
                     else if (frame.Hudless == IntPtr.Zero)
                     {
@@ -334,7 +334,8 @@ internal sealed class FrameGenerationPass
                     bool reported = NativeFg.GetStatus(ref status) != 0;
                     // Only states 8 and 9 are surfaced as failures; other null results return
                     // quietly and the frame is skipped.
-                    if (reported && status.State is 8 or 9)
+                    if (reported && status.State is FrameGenerationCoordinator.NativeFgState.Faulted
+                        or FrameGenerationCoordinator.NativeFgState.Unsupported)
                     {
                         Failure?.Invoke(
                             $"the native frame-generation bridge rejected camera {frame.CameraId}: " +

@@ -179,7 +179,7 @@ namespace BigScale
                     /*
                     Counted separately so the reports say why a player has no motion material rather than leaving the skip set opaque. Hidden, non-mesh, transparent and material-less renderers are expected and would drown the log, so they are left out.
                     */
-                    if (!hidden && meshOrSkinned && total > 0 && maxQueue <= 2500
+                    if (!hidden && meshOrSkinned && total > 0 && maxQueue <= PlayerMotionPolicy.OpaqueQueueMax
                         && ((withMotion > 0 && withMotion < total)
                             || (withMotion == 0 && (total != 1 || submeshCount != 1))))
                         _scannedSkipped++;

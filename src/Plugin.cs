@@ -74,7 +74,7 @@ namespace BigScale
             int settingsHooks = SettingsPanel.Patches.Install(Harmony, ReportSettingsHooks);
             // 13 is the number of settings-panel hooks expected; a lower count means some panel
             // hooks did not attach.
-            Log.LogInfo($"settings panel hooks installed: {settingsHooks}/{13}.");
+            Log.LogInfo($"settings panel hooks installed: {settingsHooks}/{SettingsPanel.Patches.HookCount}.");
             // The TAB HUD installs unconditionally, before any of the early returns below.
             Hud = new TabStatusHud(ReportHudHookFailure);
             TabStatusHud.Instance = Hud;

@@ -275,11 +275,11 @@ internal sealed partial class SettingsPanel
             // These lookups assume every SettingsPanelSchema key is one of the five below; a
             // missing key throws and the catch rolls back the whole build.
             var binding = panel._pages[0];
-            panel._enabledRow = binding.BindingsByKey["BigScale.Enabled"];
-            panel._upscalerRow = binding.BindingsByKey["BigScale.Upscaler"];
-            panel._modeRow = binding.BindingsByKey["BigScale.Mode"];
-            panel._frameGenerationRow = binding.BindingsByKey["BigScale.FrameGeneration"];
-            panel._frameMultiplierRow = binding.BindingsByKey["BigScale.FrameMultiplier"];
+            panel._enabledRow = binding.BindingsByKey[SettingsPanelSchema.EnabledKey];
+            panel._upscalerRow = binding.BindingsByKey[SettingsPanelSchema.UpscalerKey];
+            panel._modeRow = binding.BindingsByKey[SettingsPanelSchema.ModeKey];
+            panel._frameGenerationRow = binding.BindingsByKey[SettingsPanelSchema.FrameGenerationKey];
+            panel._frameMultiplierRow = binding.BindingsByKey[SettingsPanelSchema.FrameMultiplierKey];
             // Column ownership may drop extra pages that do not fit, so it runs before rows are
             // reparented out of staging.
             if (!panel.TryOwnCategoryColumn(source, staging.transform, out var ownershipFailure))
@@ -704,9 +704,9 @@ internal sealed partial class SettingsPanel
         // unconfigured.
         ConfigEntry<float> entry = schema.Key switch
         {
-            "BigScale.Neural.Strength" => Settings.DLSS5Strength,
-            "BigScale.Neural.Detail" => Settings.DLSS5Detail,
-            "BigScale.Neural.Tone" => Settings.DLSS5Tone,
+            NeuralRenderingSchema.StrengthKey => Settings.DLSS5Strength,
+            NeuralRenderingSchema.DetailKey => Settings.DLSS5Detail,
+            NeuralRenderingSchema.ToneKey => Settings.DLSS5Tone,
             _ => null,
         };
         if (entry == null) return;
@@ -1879,31 +1879,31 @@ internal sealed partial class SettingsPanel
             if (!page.NeuralByRow.TryGetValue(binding.Row.GetInstanceID(), out var schema)) continue;
             switch (schema.Key)
             {
-                case "BigScale.Neural.Enabled":
+                case NeuralRenderingSchema.EnabledKey:
                     SetText(binding.Value, Settings.DLSS5MasterEnabled.Value ? "On" : "Off");
                     break;
-                case "BigScale.Neural.Preset":
+                case NeuralRenderingSchema.PresetKey:
                     SetText(binding.Value, NeuralRenderingModes.Name(Settings.DLSS5Preset.Value));
                     break;
-                case "BigScale.Neural.Strength":
+                case NeuralRenderingSchema.StrengthKey:
                     RefreshNeuralSlider(binding, Settings.DLSS5Strength.Value);
                     break;
-                case "BigScale.Neural.Detail":
+                case NeuralRenderingSchema.DetailKey:
                     RefreshNeuralSlider(binding, Settings.DLSS5Detail.Value);
                     break;
-                case "BigScale.Neural.Tone":
+                case NeuralRenderingSchema.ToneKey:
                     RefreshNeuralSlider(binding, Settings.DLSS5Tone.Value);
                     break;
-                case "BigScale.Neural.Timing":
+                case NeuralRenderingSchema.TimingKey:
                     SetText(binding.Value, NeuralRenderingModes.Name(Settings.DLSS5Timing.Value));
                     break;
-                case "BigScale.Neural.Passes":
+                case NeuralRenderingSchema.PassesKey:
                     SetText(binding.Value, Settings.DLSS5Passes.Value.ToString());
                     break;
-                case "BigScale.Neural.CharacterMask":
+                case NeuralRenderingSchema.CharacterMaskKey:
                     SetText(binding.Value, Settings.DLSS5CharacterMask.Value ? "On" : "Off");
                     break;
-                case "BigScale.Neural.Status":
+                case NeuralRenderingSchema.StatusKey:
                     SetText(binding.Value, Coordinator?.NeuralRenderingStatusText ?? "Waiting");
                     break;
             }
@@ -2052,19 +2052,19 @@ internal sealed partial class SettingsPanel
     {
         switch (schema.Key)
         {
-            case "BigScale.Neural.Enabled":
+            case NeuralRenderingSchema.EnabledKey:
                 Toggle(Settings.DLSS5MasterEnabled, "Enabled");
                 break;
-            case "BigScale.Neural.Preset":
+            case NeuralRenderingSchema.PresetKey:
                 StepNeuralPreset(direction);
                 break;
-            case "BigScale.Neural.Timing":
+            case NeuralRenderingSchema.TimingKey:
                 StepNeuralTiming(direction);
                 break;
-            case "BigScale.Neural.Passes":
+            case NeuralRenderingSchema.PassesKey:
                 StepNeuralPasses(direction);
                 break;
-            case "BigScale.Neural.CharacterMask":
+            case NeuralRenderingSchema.CharacterMaskKey:
                 Toggle(Settings.DLSS5CharacterMask, "CharacterMask");
                 break;
         }
@@ -2075,8 +2075,8 @@ internal sealed partial class SettingsPanel
         var order = NeuralRenderingModes.StyleOrder;
         var index = Array.IndexOf(order, Settings.DLSS5Preset.Value);
         if (index < 0) index = 0;
-        // Wraps in both directions. With 4 styles at index 0 and direction -1: (0 - 1 + 4) % 4 =
-        // 3. An unknown stored value starts at index 0.
+        // Wraps in both directions. With 3 styles at index 0 and direction -1: (0 - 1 + 3) % 3 =
+        // 2. An unknown stored value starts at index 0.
         index = (index + direction + order.Length) % order.Length;
         Settings.DLSS5Preset.Value = order[index];
         Log.LogInfo("panel: Preset=" + NeuralRenderingModes.Name(order[index]) + ".");
@@ -2098,7 +2098,8 @@ internal sealed partial class SettingsPanel
     {
         var passes = NeuralRenderingModes.ClampPasses(Settings.DLSS5Passes.Value) + direction;
         // Wraps between 1 and 5: stepping past 5 gives 1 and below 1 gives 5.
-        passes = passes > 5 ? 1 : passes < 1 ? 5 : passes;
+        passes = passes > NeuralRenderingModes.MaxPasses ? NeuralRenderingModes.MinPasses
+            : passes < NeuralRenderingModes.MinPasses ? NeuralRenderingModes.MaxPasses : passes;
         Settings.DLSS5Passes.Value = passes;
         Log.LogInfo("panel: Passes=" + passes + ".");
         Refresh();

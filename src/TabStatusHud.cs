@@ -220,7 +220,7 @@ namespace BigScale
             rect.pivot = Vector2.zero;
             rect.localScale = Vector3.one;
             rect.sizeDelta = Vector2.one;
-            rect.anchoredPosition3D = new Vector3(16f, 16f, 0f);
+            rect.anchoredPosition3D = new Vector3(HudPlacement.FallbackInset, HudPlacement.FallbackInset, 0f);
             text.transform.SetAsLastSibling();
 
             return text;
@@ -262,7 +262,7 @@ namespace BigScale
             if (!HudPlacement.TryResolveInset(
                     stockMinX - viewRect.xMin, viewRect.xMax - stockMaxX,
                     stockMinY - viewRect.yMin, viewRect.yMax - stockMaxY,
-                    16f,
+                    HudPlacement.FallbackInset,
                     Mathf.Min(viewRect.width, viewRect.height) * 0.5f,
                     out float inset))
             {
@@ -468,7 +468,7 @@ namespace BigScale
             rect.anchorMax = Vector2.zero;
             rect.pivot = Vector2.zero;
             rect.sizeDelta = Vector2.one;
-            rect.anchoredPosition3D = new Vector3(16f, 16f, 0f);
+            rect.anchoredPosition3D = new Vector3(HudPlacement.FallbackInset, HudPlacement.FallbackInset, 0f);
 
             // The fallback is reported once per binding. Rebind clears the flag, so a new overlay
             // can report again.

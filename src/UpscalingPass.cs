@@ -264,7 +264,7 @@ internal sealed class UpscalingPass
                 {
                     // An upscaler switch that was only recorded never took effect; it is
                     // remembered so it can be replayed.
-                    if (lease.Count > 0 && lease.Frames[0].Operation == 5
+                    if (lease.Count > 0 && lease.Frames[0].Operation == Native.OperationSwitch
                         && _abandonedCount < _abandonedUpscalers.Length)
                     {
                         _abandonedUpscalers[_abandonedCount] = (UpscalerKind)lease.Frames[0].Upscaler;
@@ -349,13 +349,13 @@ internal sealed class UpscalingPass
             lease.ResourceTag = 0;
             lease.Frames[0] = new Native.Frame
             {
-                Abi = 5u,
+                Abi = Native.AbiVersion,
                 Size = (uint)Native.FrameSize,
                 CameraId = cameraData.camera.GetInstanceID(),
                 Eye = 0,
                 FrameIndex = UnityEngine.Time.frameCount,
                 HistoryEpoch = 0,
-                Operation = 0,
+                Operation = Native.OperationProbe,
                 Preset = (int)preset,
                 OutputWidth = cameraData.pixelWidth,
                 OutputHeight = cameraData.pixelHeight,
@@ -363,7 +363,7 @@ internal sealed class UpscalingPass
                 MotionHeight = cameraData.pixelHeight,
                 Slice = 0,
                 SliceCount = 1,
-                Layout = 0,
+                Layout = Native.Layout2D,
                 ResourceTag = 0,
                 Upscaler = (int)upscaler,
                 CameraNear = near,
@@ -410,18 +410,18 @@ internal sealed class UpscalingPass
             lease.ResourceTag = 0;
             lease.Frames[0] = new Native.Frame
             {
-                Abi = 5u,
+                Abi = Native.AbiVersion,
                 Size = (uint)Native.FrameSize,
                 CameraId = cameraData.camera.GetInstanceID(),
                 Eye = 0,
                 FrameIndex = UnityEngine.Time.frameCount,
                 HistoryEpoch = 0,
-                Operation = 5,
+                Operation = Native.OperationSwitch,
                 Preset = 1,
                 OutputWidth = Mathf.Max(1, cameraData.pixelWidth),
                 OutputHeight = Mathf.Max(1, cameraData.pixelHeight),
                 SliceCount = 1,
-                Layout = 0,
+                Layout = Native.Layout2D,
                 Upscaler = (int)upscaler,
             };
         }
@@ -457,18 +457,18 @@ internal sealed class UpscalingPass
             lease.ResourceTag = 0;
             lease.Frames[0] = new Native.Frame
             {
-                Abi = 5u,
+                Abi = Native.AbiVersion,
                 Size = (uint)Native.FrameSize,
                 CameraId = cameraData.camera.GetInstanceID(),
                 Eye = 0,
                 FrameIndex = UnityEngine.Time.frameCount,
                 HistoryEpoch = 0,
-                Operation = 4,
+                Operation = Native.OperationRecovery,
                 Preset = 1,
                 OutputWidth = Mathf.Max(1, cameraData.pixelWidth),
                 OutputHeight = Mathf.Max(1, cameraData.pixelHeight),
                 SliceCount = 1,
-                Layout = 0,
+                Layout = Native.Layout2D,
             };
         }
 

@@ -133,7 +133,7 @@ internal sealed class VrFrameGenerationCoordinator
             _status = default;
             // The ABI and size fields are filled before the call so the native side can check the
             // struct layout it is given.
-            _status.Abi = 1u;
+            _status.Abi = NativeVrFg.AbiVersion;
             _status.Size = (uint)NativeVrFg.StatusSize;
             // Only a zero return counts as a valid status; anything else leaves the HUD on "status
             // unavailable".
@@ -149,24 +149,24 @@ internal sealed class VrFrameGenerationCoordinator
     {
         if (!xrActive)
         {
-            return UpscalingStatus.FrameGeneration("Off", FrameGenerationKind.Off, 1, "");
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgOff, FrameGenerationKind.Off, 1, "");
         }
 
         if (provider != FrameGenerationKind.Fsr)
         {
             // A provider choice that VR does not drive leaves the frame generation line at its inert state.
-            return UpscalingStatus.FrameGeneration("Off", FrameGenerationKind.Off, 1, "");
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgOff, FrameGenerationKind.Off, 1, "");
         }
 
         if (_unavailable is not null)
         {
-            return UpscalingStatus.FrameGeneration("Unsupported", FrameGenerationKind.Fsr,
-                2, _unavailable);
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported,
+                FrameGenerationKind.Fsr, 2, _unavailable);
         }
 
         if (!upscalerActive)
         {
-            return UpscalingStatus.FrameGeneration("Waiting", FrameGenerationKind.Fsr,
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgWaiting, FrameGenerationKind.Fsr,
                 2,
                 "VR frame generation needs the upscaler to be producing frames");
         }
@@ -176,24 +176,24 @@ internal sealed class VrFrameGenerationCoordinator
         RefreshStatus();
         if (!_hasStatus)
         {
-            return UpscalingStatus.FrameGeneration("Unsupported", FrameGenerationKind.Fsr,
-                2, "status unavailable");
+            return UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported,
+                FrameGenerationKind.Fsr, 2, "status unavailable");
         }
 
         var text = _status.ReasonText();
         // States outside 1 to 4, including 0, are shown as Off at 1x.
         return _status.State switch
         {
-            2 => UpscalingStatus.FrameGeneration("Active", FrameGenerationKind.Fsr,
-                2, text),
-            1 => UpscalingStatus.FrameGeneration("Waiting", FrameGenerationKind.Fsr,
-                2, text),
-            3 => UpscalingStatus.FrameGeneration("Unsupported", FrameGenerationKind.Fsr,
-                2, text),
-            4 => UpscalingStatus.FrameGeneration("Faulted", FrameGenerationKind.Fsr,
-                2, text),
-            _ => UpscalingStatus.FrameGeneration("Off", FrameGenerationKind.Off,
-                1, ""),
+            NativeVrFg.StateActive => UpscalingStatus.FrameGeneration(UpscalingStatus.FgActive,
+                FrameGenerationKind.Fsr, 2, text),
+            NativeVrFg.StateWaiting => UpscalingStatus.FrameGeneration(UpscalingStatus.FgWaiting,
+                FrameGenerationKind.Fsr, 2, text),
+            NativeVrFg.StateUnsupported => UpscalingStatus.FrameGeneration(UpscalingStatus.FgUnsupported,
+                FrameGenerationKind.Fsr, 2, text),
+            NativeVrFg.StateFaulted => UpscalingStatus.FrameGeneration(UpscalingStatus.FgFaulted,
+                FrameGenerationKind.Fsr, 2, text),
+            _ => UpscalingStatus.FrameGeneration(UpscalingStatus.FgOff,
+                FrameGenerationKind.Off, 1, ""),
         };
     }
 
@@ -219,10 +219,10 @@ internal sealed class VrFrameGenerationCoordinator
 
         string name = _status.State switch
         {
-            2 => "Active",
-            1 => "Waiting",
-            3 => "Unsupported",
-            4 => "Faulted",
+            NativeVrFg.StateActive => "Active",
+            NativeVrFg.StateWaiting => "Waiting",
+            NativeVrFg.StateUnsupported => "Unsupported",
+            NativeVrFg.StateFaulted => "Faulted",
             _ => "Off",
         };
         _log("VR frame generation: " + name + (reason.Length > 0 ? ": " + reason : "") + ".");

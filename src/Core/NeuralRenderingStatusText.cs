@@ -28,10 +28,10 @@ public static class NeuralRenderingStatusText
         // Waiting.
         return nativeState switch
         {
-            2 => "Active",
-            3 => "Runtime missing",
-            4 => "Failed",
-            5 => "Unsupported (desktop only)",
+            NeuralRenderingState.Active => "Active",
+            NeuralRenderingState.RuntimeMissing => "Runtime missing",
+            NeuralRenderingState.Failed => "Failed",
+            NeuralRenderingState.Unsupported => "Unsupported (desktop only)",
             _ => "Waiting",
         };
     }

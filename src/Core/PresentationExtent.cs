@@ -71,7 +71,7 @@ public static class PresentationExtent
 
         // On the packed layout each eye must fit the colour and depth allocations and
         // share the output's aspect.
-        if (layout == 2)
+        if (layout == ViewIdentity.LayoutPacked)
         {
             foreach (var eye in eyes)
             {
