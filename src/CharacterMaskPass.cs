@@ -120,7 +120,7 @@ internal sealed class CharacterMaskPass
             var target = graph.CreateTexture(ref desc);
 
             // Depth attachment used while drawing the character renderers.
-            var depth = new TextureDesc(width, height, false, false)
+            var depthDesc = new TextureDesc(width, height, false, false)
             {
                 format = GraphicsFormat.D32_SFloat,
                 clearBuffer = false,
@@ -130,7 +130,7 @@ internal sealed class CharacterMaskPass
                 useMipMap = false,
                 enableRandomWrite = false
             };
-            var mslDepth = graph.CreateTexture(ref depth);
+            var depth = graph.CreateTexture(ref depthDesc);
 
             // Scratch colour target the character renderers are drawn into.
             var scratchDesc = new TextureDesc(width, height, false, false)
@@ -160,12 +160,12 @@ internal sealed class CharacterMaskPass
             payload.WorldToCamera = camera.worldToCameraMatrix;
             payload.Projection = camera.projectionMatrix;
 
-            var frameBuilder =
+            var passBuilder =
                 graph.AddUnsafePass<DoFGaussianPassData>(PassName, out var data);
             try
             {
                 data.sourceTexture = target;
-                data.depthTexture = mslDepth;
+                data.depthTexture = depth;
 
                 // Only the handles this pass uses are set; the rest stay null.
                 data.halfCoCTexture = TextureHandle.nullHandle;
@@ -180,9 +180,9 @@ internal sealed class CharacterMaskPass
                 // The downsample field holds the payload token rather than a downsample factor.
                 data.downsample = payload.Token;
 
-                var builder = frameBuilder.Cast<IBaseRenderGraphBuilder>();
+                var builder = passBuilder.Cast<IBaseRenderGraphBuilder>();
                 builder.UseTexture(ref target, AccessFlags.Write);
-                builder.UseTexture(ref mslDepth, AccessFlags.Write);
+                builder.UseTexture(ref depth, AccessFlags.Write);
                 builder.UseTexture(ref scratch, AccessFlags.Write);
                 // The mask is consumed outside the graph's dependency tracking, so the pass must
                 // not be culled as unused.
@@ -190,14 +190,14 @@ internal sealed class CharacterMaskPass
 
                 // Execute sets view/projection matrices on the command buffer.
                 builder.AllowGlobalStateModification(true);
-                frameBuilder.SetRenderFunc(_callback);
+                passBuilder.SetRenderFunc(_callback);
                 return target;
             }
             finally
             {
                 // Disposing the builder ends pass setup; it runs even when returning early, so a
                 // half-built pass is closed.
-                frameBuilder.Cast<Il2CppSystem.IDisposable>().Dispose();
+                passBuilder.Cast<Il2CppSystem.IDisposable>().Dispose();
             }
         }
         catch (Exception ex)
@@ -228,9 +228,9 @@ internal sealed class CharacterMaskPass
             // If any texture failed to resolve, the whole pass is skipped and only the first such
             // failure is logged.
             RenderTexture? target = UpscalingPass.ResolveTexture(data.sourceTexture);
-            RenderTexture? mslDepth = UpscalingPass.ResolveTexture(data.depthTexture);
+            RenderTexture? depth = UpscalingPass.ResolveTexture(data.depthTexture);
             RenderTexture? scratch = UpscalingPass.ResolveTexture(data.pingTexture);
-            if (payload == null || target == null || mslDepth == null || scratch == null ||
+            if (payload == null || target == null || depth == null || scratch == null ||
                 payload.Material == null || payload.FillMesh == null)
             {
                 if (!_loggedExecutionFailure)
@@ -244,8 +244,8 @@ internal sealed class CharacterMaskPass
 
             CommandBuffer cmd = CommandBufferHelpers.GetNativeCommandBuffer(context.cmd);
             // The same depth buffer is bound for both the scratch draw and the mask fill.
-            var targetIdentifier = new RenderTargetIdentifier(mslDepth);
-            cmd.SetRenderTarget(new RenderTargetIdentifier(scratch), targetIdentifier);
+            var depthIdentifier = new RenderTargetIdentifier(depth);
+            cmd.SetRenderTarget(new RenderTargetIdentifier(scratch), depthIdentifier);
             // Scratch colour and depth are cleared each execution because both were created with
             // clearBuffer false.
             cmd.ClearRenderTarget(true, true, Color.clear);
@@ -276,7 +276,7 @@ internal sealed class CharacterMaskPass
                 drawn++;
             }
 
-            cmd.SetRenderTarget(new RenderTargetIdentifier(target), targetIdentifier);
+            cmd.SetRenderTarget(new RenderTargetIdentifier(target), depthIdentifier);
             // Only colour is cleared to black; depth from the character draws is kept for the
             // fill.
             cmd.ClearRenderTarget(false, true, Color.black);

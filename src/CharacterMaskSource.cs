@@ -851,10 +851,10 @@ internal sealed class CharacterMaskSource : IDisposable
                 materialPass.Enabled = enabled;
             }
 
-            var tokens = shaderPasses.Modes;
+            var modes = shaderPasses.Modes;
             for (int pass = 0; pass < passCount; pass++)
             {
-                string mode = tokens[pass];
+                string mode = modes[pass];
                 // An untagged pass is queried under the SRPDefaultUnlit name, because that is the
                 // mode URP gives such passes.
                 enabled[pass] = material.GetShaderPassEnabled(mode == null ? "SRPDefaultUnlit" : mode);
@@ -862,7 +862,7 @@ internal sealed class CharacterMaskSource : IDisposable
 
             // The policy gets the same arrays as the cache and may not keep them, because the
             // enabled array is overwritten on the next call for this material.
-            return CharacterMaskPolicy.SelectForwardPass(tokens, enabled);
+            return CharacterMaskPolicy.SelectForwardPass(modes, enabled);
         }
         catch (Exception)
         {

@@ -17,8 +17,8 @@ internal sealed class FrameGenerationCaptureHook
     private readonly FrameGenerationCoordinator _coordinator;
     private readonly Action<string> _log;
     private Harmony? _harmony;
-    private MethodInfo? _renderGraph;
-    private MethodInfo? _inputs;
+    private MethodInfo? _onRecordRenderGraph;
+    private MethodInfo? _getRenderPassInputs;
     private MethodInfo? _renderOverlay;
 
     internal FrameGenerationCaptureHook(FrameGenerationCoordinator coordinator, Action<string> log)
@@ -37,27 +37,27 @@ internal sealed class FrameGenerationCaptureHook
         if (Installed)
             return true;
 
-        _renderGraph = AccessTools.Method(typeof(UniversalRenderer), "OnRecordRenderGraph",
+        _onRecordRenderGraph = AccessTools.Method(typeof(UniversalRenderer), "OnRecordRenderGraph",
             new[] { typeof(RenderGraph), typeof(ScriptableRenderContext) });
-        if (_renderGraph == null)
+        if (_onRecordRenderGraph == null)
         {
             Status = "UniversalRenderer.OnRecordRenderGraph(RenderGraph, ScriptableRenderContext) is missing";
             _log(Status);
             return false;
         }
 
-        _inputs = AccessTools.Method(typeof(UniversalRenderer), "GetRenderPassInputs");
+        _getRenderPassInputs = AccessTools.Method(typeof(UniversalRenderer), "GetRenderPassInputs");
         // The six-parameter check pins the overload whose result InputsPostfix edits by ref; any
         // other shape is rejected rather than patched.
-        if (_inputs == null || _inputs.GetParameters().Length != 6)
+        if (_getRenderPassInputs == null || _getRenderPassInputs.GetParameters().Length != 6)
         {
             Status = "UniversalRenderer.GetRenderPassInputs does not match the inspected build";
             _log(Status);
             return false;
         }
 
-        var by = typeof(TextureHandle).MakeByRefType();
-        var overlayParameters = new[] { typeof(RenderGraph), typeof(ContextContainer), by, by };
+        var refTexture = typeof(TextureHandle).MakeByRefType();
+        var overlayParameters = new[] { typeof(RenderGraph), typeof(ContextContainer), refTexture, refTexture };
         var renderOverlay = AccessTools.Method(typeof(DrawScreenSpaceUIPass), "RenderOverlay", overlayParameters);
         // ValidateOverlay returns null when the method is usable, so any non-null reason aborts
         // the install before anything is patched.
@@ -75,18 +75,18 @@ internal sealed class FrameGenerationCaptureHook
             // The Harmony instance is stored before patching, so Uninstall can still remove any
             // patch that was applied before a later Patch call threw.
             _harmony = harmony;
-            harmony.Patch(_renderGraph,
+            harmony.Patch(_onRecordRenderGraph,
                 prefix: new HarmonyMethod(typeof(FrameGenerationCaptureHook), nameof(RenderGraphPrefix)),
                 postfix: new HarmonyMethod(typeof(FrameGenerationCaptureHook), nameof(RenderGraphPostfix)),
                 finalizer: new HarmonyMethod(typeof(FrameGenerationCaptureHook), nameof(RenderGraphFinalizer)));
-            harmony.Patch(_inputs, postfix: new HarmonyMethod(typeof(FrameGenerationCaptureHook), nameof(InputsPostfix)));
+            harmony.Patch(_getRenderPassInputs, postfix: new HarmonyMethod(typeof(FrameGenerationCaptureHook), nameof(InputsPostfix)));
             harmony.Patch(renderOverlay,
                 prefix: new HarmonyMethod(typeof(FrameGenerationCaptureHook), nameof(OverlayPrefix)));
             Installed = true;
             Status = "frame-generation capture hooks installed";
             _log("frame-generation capture hooks installed; overlay prefix on the " +
                 (renderOverlay!.IsStatic ? "static" : "instance") + " overload " +
-                Describe(renderOverlay) + "; render-graph prefix on " + Describe(_renderGraph) + ".");
+                Describe(renderOverlay) + "; render-graph prefix on " + Describe(_onRecordRenderGraph) + ".");
             return true;
         }
         catch (Exception e)
@@ -105,14 +105,14 @@ internal sealed class FrameGenerationCaptureHook
         {
             // Each Unpatch removes only this class's patch method, so patches other plugins placed
             // on the same URP methods stay in place.
-            if (_renderGraph != null)
+            if (_onRecordRenderGraph != null)
             {
-                _harmony.Unpatch(_renderGraph, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(RenderGraphPrefix)));
-                _harmony.Unpatch(_renderGraph, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(RenderGraphPostfix)));
-                _harmony.Unpatch(_renderGraph, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(RenderGraphFinalizer)));
+                _harmony.Unpatch(_onRecordRenderGraph, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(RenderGraphPrefix)));
+                _harmony.Unpatch(_onRecordRenderGraph, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(RenderGraphPostfix)));
+                _harmony.Unpatch(_onRecordRenderGraph, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(RenderGraphFinalizer)));
             }
-            if (_inputs != null)
-                _harmony.Unpatch(_inputs, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(InputsPostfix)));
+            if (_getRenderPassInputs != null)
+                _harmony.Unpatch(_getRenderPassInputs, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(InputsPostfix)));
             if (_renderOverlay != null)
                 _harmony.Unpatch(_renderOverlay, AccessTools.Method(typeof(FrameGenerationCaptureHook), nameof(OverlayPrefix)));
         }

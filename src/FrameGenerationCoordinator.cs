@@ -562,16 +562,16 @@ internal sealed class FrameGenerationCoordinator
                 // The inventory logs at most 64 renderers per call.
                 if (count >= 64) break;
                 count++;
-                var obj = r.gameObject;
+                var gameObject = r.gameObject;
                 var skinned = r.TryCast<SkinnedMeshRenderer>();
                 var mat = r.sharedMaterial;
                 var shader = mat != null && mat.shader != null ? mat.shader.name : "none";
                 var hasPass = mat != null && mat.FindPass("MotionVectors") >= 0;
-                var layer = obj.layer;
+                var layer = gameObject.layer;
                 _log($"player renderer: path={RendererPath(r.transform, player.transform)} " +
                     $"type={(skinned != null ? "SkinnedMeshRenderer" : r.GetType().Name)} " +
                     $"mesh={r.TryCast<MeshRenderer>() != null} " +
-                    $"active={r.enabled && obj.activeInHierarchy} layer={layer} " +
+                    $"active={r.enabled && gameObject.activeInHierarchy} layer={layer} " +
                     $"mv={r.motionVectorGenerationMode} " +
                     $"skinnedMv={(skinned != null ? skinned.skinnedMotionVectors.ToString() : "n/a")} " +
                     $"shader={shader} mvPass={hasPass} " +
@@ -944,15 +944,15 @@ internal sealed class FrameGenerationCoordinator
         try
         {
             var desc = cameraData.cameraTargetDescriptor;
-            var output_width = cameraData.pixelWidth;
-            var output_height = cameraData.pixelHeight;
-            if (desc.width <= 0 || desc.height <= 0 || output_width <= 0 || output_height <= 0)
+            var outputWidth = cameraData.pixelWidth;
+            var outputHeight = cameraData.pixelHeight;
+            if (desc.width <= 0 || desc.height <= 0 || outputWidth <= 0 || outputHeight <= 0)
                 return null;
             return new GeometryCandidate
             {
                 CameraId = cameraData.camera.GetInstanceID(),
                 RenderWidth = desc.width, RenderHeight = desc.height,
-                OutputWidth = output_width, OutputHeight = output_height,
+                OutputWidth = outputWidth, OutputHeight = outputHeight,
                 ReversedDepth = SystemInfo.usesReversedZBuffer,
                 RendersOverlay = cameraData.rendersOverlayUI
             };

@@ -137,7 +137,7 @@ internal sealed class FrameGenerationPass
         }
 
         Lease? lease = null;
-        int downsample;
+        int leaseGeneration;
         // A lease is picked under the gate, and its generation is copied into the pass data so the
         // render callback can tell whether the lease was reissued after recording.
         lock (_gate)
@@ -166,7 +166,7 @@ internal sealed class FrameGenerationPass
 
             // The generation rides in the downsample field, so it reaches Execute through the pass
             // data rather than through lease state that may have changed since.
-            downsample = lease?.Generation ?? 0;
+            leaseGeneration = lease?.Generation ?? 0;
         }
 
         if (lease is null)
@@ -196,7 +196,7 @@ internal sealed class FrameGenerationPass
                 data.cocParams = Vector3.zero;
                 data.highQualitySamplingValue = false;
 
-                data.downsample = downsample;
+                data.downsample = leaseGeneration;
                 data.sourceTexture = color;
                 data.depthTexture = depth;
                 data.halfCoCTexture = motion;
@@ -233,7 +233,7 @@ internal sealed class FrameGenerationPass
             {
                 // The lease is released only if it was not reissued meanwhile; a stale lease
                 // reclaimed and handed out again keeps its new owner.
-                if (lease.Generation == downsample)
+                if (lease.Generation == leaseGeneration)
                 {
                     lease.Busy = false;
                 }

@@ -70,7 +70,7 @@ internal sealed class GraphicsOwnership
         }
 
         // Owned is set before Apply, so callers see ownership even if Apply throws partway.
-        Capitalise();
+        UpdateOwned();
         Apply(asset, camera, additional, scale, ownScale, useUrpTemporalAA);
     }
 
@@ -140,7 +140,7 @@ internal sealed class GraphicsOwnership
         // Dynamic resolution is turned off so the internal size stays at the chosen scale.
         camera.allowDynamicResolution = false;
         state.Written = true;
-        Capitalise();
+        UpdateOwned();
     }
 
     // Reasserts the owned values only when they drifted.
@@ -160,7 +160,7 @@ internal sealed class GraphicsOwnership
             : AntialiasingMode.None;
         // Camera drift counts only for a camera already snapshotted; a new camera is left alone
         // here.
-        var aaDrift = Find(camera) is not null
+        var cameraDrift = Find(camera) is not null
                       && (additional.antialiasing != expectedAa ||
                           !additional.requiresDepthTexture ||
                           !additional.renderPostProcessing ||
@@ -168,14 +168,14 @@ internal sealed class GraphicsOwnership
         // A tolerance keeps float round-off in the stored scale from reasserting on every frame.
         var scaleDrift = ownScale && Math.Abs(currentScale - scale) > 0.000001f;
         // Returns false when nothing drifted, so callers can tell a reassertion from a no-op.
-        if (!scaleDrift && currentMsaa == 1 && !aaDrift)
+        if (!scaleDrift && currentMsaa == 1 && !cameraDrift)
         {
             return false;
         }
 
         // The log reports one cause: camera drift first, then scale, then MSAA. It is composed
         // before Apply so it shows the drifted values.
-        var message = aaDrift
+        var message = cameraDrift
                  ? $"camera {camera.name} drifted to aa={additional.antialiasing} " +
                    $"depth={additional.requiresDepthTexture} post={additional.renderPostProcessing} " +
                    $"dynamicResolution={camera.allowDynamicResolution}; reasserted the owned requests."
@@ -188,7 +188,7 @@ internal sealed class GraphicsOwnership
         return true;
     }
 
-    private void Capitalise()
+    private void UpdateOwned()
     {
         Owned = _asset is not null;
     }

@@ -164,7 +164,7 @@ namespace BigScale
             string frameMismatch = VerifyFields(
                 "frame",
                 FrameFieldOrder,
-                native => new uint[native],
+                length => new uint[length],
                 GetFrameLayout,
                 FrameFieldOrder.Length,
                 name => Marshal.OffsetOf<Frame>(name).ToInt64());
@@ -176,7 +176,7 @@ namespace BigScale
             string completionMismatch = VerifyFields(
                 "completion",
                 CompletionFieldOrder,
-                native => new uint[native],
+                length => new uint[length],
                 GetCompletionLayout,
                 CompletionFieldOrder.Length,
                 name => Marshal.OffsetOf<Completion>(name).ToInt64());
@@ -188,7 +188,7 @@ namespace BigScale
             return VerifyFields(
                 "status",
                 StatusFieldOrder,
-                native => new uint[native],
+                length => new uint[length],
                 GetStatusLayout,
                 StatusFieldOrder.Length,
                 name => Marshal.OffsetOf<Status>(name).ToInt64());

@@ -402,26 +402,26 @@ namespace BigScale
 
             // Layouts are checked before Initialize, so no struct crosses the boundary while the
             // ABI disagrees; null means it matches.
-            string layout = Native.VerifyLayout();
-            if (layout != null)
+            string layoutMismatch = Native.VerifyLayout();
+            if (layoutMismatch != null)
             {
-                Coordinator.SetSupportMessage("native bridge ABI mismatch: " + layout);
-                Log.LogError("BigScale inactive: " + layout);
+                Coordinator.SetSupportMessage("native bridge ABI mismatch: " + layoutMismatch);
+                Log.LogError("BigScale inactive: " + layoutMismatch);
                 return false;
             }
-            string frameLayout;
+            string frameLayoutMismatch;
             try
             {
-                frameLayout = NativeFg.VerifyLayout();
+                frameLayoutMismatch = NativeFg.VerifyLayout();
             }
             catch (Exception ex)
             {
-                frameLayout = ex.GetType().Name + ": " + ex.Message;
+                frameLayoutMismatch = ex.GetType().Name + ": " + ex.Message;
             }
-            if (frameLayout != null)
+            if (frameLayoutMismatch != null)
             {
-                Coordinator.SetSupportMessage("frame-generation ABI mismatch: " + frameLayout);
-                Log.LogError("BigScale inactive: " + frameLayout);
+                Coordinator.SetSupportMessage("frame-generation ABI mismatch: " + frameLayoutMismatch);
+                Log.LogError("BigScale inactive: " + frameLayoutMismatch);
                 return false;
             }
 

@@ -21,7 +21,7 @@ internal sealed class RenderingCallbacks
     private readonly Action<string> _log;
     private bool _installed;
     private bool _vrPatchAttempted;
-    private bool _eventSubscribed;
+    private bool _beginEventSubscribed;
     private Action<ScriptableRenderContext, Camera> _beginHandler;
     private bool _endEventSubscribed;
     private Action<ScriptableRenderContext, Camera> _endHandler;
@@ -57,7 +57,7 @@ internal sealed class RenderingCallbacks
             // The delegate is kept in a field so Uninstall can remove this same instance from the
             // event.
             RenderPipelineManager.beginCameraRendering += _beginHandler;
-            _eventSubscribed = true;
+            _beginEventSubscribed = true;
             patched++;
         }
         catch (Exception exception)
@@ -357,22 +357,22 @@ internal sealed class RenderingCallbacks
     {
         try
         {
-            var deduce = AccessTools.Method(typeof(UniversalRenderPipeline), "UpdateCameraData");
-            if (deduce == null)
+            var updateCameraData = AccessTools.Method(typeof(UniversalRenderPipeline), "UpdateCameraData");
+            if (updateCameraData == null)
             {
                 _log("XR render extent hook unavailable: UniversalRenderPipeline.UpdateCameraData is missing in this build; super resolution stays off in VR.");
                 return;
             }
-            var deduceParameters = deduce.GetParameters();
+            var parameters = updateCameraData.GetParameters();
             // UniversalCameraData is bound to __0 by position in AfterUpdateCameraData, so the
             // first parameter must be exactly that type.
-            if (deduceParameters.Length != 2 || deduceParameters[0].ParameterType != typeof(UniversalCameraData))
+            if (parameters.Length != 2 || parameters[0].ParameterType != typeof(UniversalCameraData))
             {
-                _log($"XR render extent hook unavailable: UpdateCameraData has {deduceParameters.Length} parameter(s) " +
+                _log($"XR render extent hook unavailable: UpdateCameraData has {parameters.Length} parameter(s) " +
                     "and an unexpected first parameter; super resolution stays off in VR.");
                 return;
             }
-            harmony.Patch(deduce, postfix: new HarmonyMethod(typeof(RenderingCallbacks), nameof(AfterUpdateCameraData)));
+            harmony.Patch(updateCameraData, postfix: new HarmonyMethod(typeof(RenderingCallbacks), nameof(AfterUpdateCameraData)));
             // Only a successful patch marks the hook; every failure path leaves it unmarked, and
             // super resolution stays off in VR.
             _coordinator.MarkXrExtentHook(true);
@@ -429,9 +429,9 @@ internal sealed class RenderingCallbacks
     {
         try
         {
-            // The handle is passed as an int so the coordinator can match it against the scene it
-            // treats as primary.
-            _coordinator.OnPrimarySceneUnloaded((int)scene.handle);
+            // The handle is passed so the coordinator can match it against the scene it treats as
+            // primary.
+            _coordinator.OnPrimarySceneUnloaded(scene.handle);
         }
         catch (Exception exception)
         {
@@ -518,10 +518,10 @@ internal sealed class RenderingCallbacks
         }
         try
         {
-            if (_eventSubscribed && _beginHandler != null)
+            if (_beginEventSubscribed && _beginHandler != null)
             {
                 RenderPipelineManager.beginCameraRendering -= _beginHandler;
-                _eventSubscribed = false;
+                _beginEventSubscribed = false;
             }
             if (_endEventSubscribed && _endHandler != null)
             {

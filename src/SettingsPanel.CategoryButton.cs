@@ -10,7 +10,7 @@ internal sealed partial class SettingsPanel
 {
     // Each page's tab is a clone of the tab before it (Graphics for the first page), labelled with
     // the page's name and opening that page. It stays inactive until the column is laid out.
-    private bool CreateCategoryButton(Page page, UnityEngine.UI.Selectable previous, RectTransform graphicsRect,
+    private bool CreateCategoryButton(Page page, UnityEngine.UI.Selectable previous, RectTransform graphicsParentRect,
         Transform staging, out string failure)
     {
         failure = "";
@@ -47,7 +47,7 @@ internal sealed partial class SettingsPanel
             button.onClick.AddListener((UnityAction)new Action(() => Show(page)));
 
             tab.SetActive(false);
-            tab.transform.SetParent(graphicsRect, false);
+            tab.transform.SetParent(graphicsParentRect, false);
             page.CategoryButton = tab;
             page.ButtonSelectable = button;
             page.ButtonSnapshot = Capture(page.Label, rect, button);

@@ -39,7 +39,7 @@ internal sealed partial class SettingsPanel
     private readonly SettingsMenu _menu;
     private readonly List<Page> _pages = new();
     private Page Primary => _pages[0];
-    private SettingsCatagory _catagory => Primary.Catagory;
+    private SettingsCatagory _category => Primary.Category;
     private SettingsRow[] _navigation => Primary.Navigation;
     private SettingsRow[] _all => Primary.All;
     private List<RowBinding> _bindings => Primary.Bindings;
@@ -101,7 +101,7 @@ internal sealed partial class SettingsPanel
         {
             if (_disposed) return false;
             foreach (var page in _pages)
-                if (page.Catagory != null && page.Catagory.gameObject.activeInHierarchy) return true;
+                if (page.Category != null && page.Category.gameObject.activeInHierarchy) return true;
             return false;
         }
     }
@@ -274,12 +274,12 @@ internal sealed partial class SettingsPanel
 
             // These lookups assume every SettingsPanelSchema key is one of the five below; a
             // missing key throws and the catch rolls back the whole build.
-            var binding = panel._pages[0];
-            panel._enabledRow = binding.BindingsByKey[SettingsPanelSchema.EnabledKey];
-            panel._upscalerRow = binding.BindingsByKey[SettingsPanelSchema.UpscalerKey];
-            panel._modeRow = binding.BindingsByKey[SettingsPanelSchema.ModeKey];
-            panel._frameGenerationRow = binding.BindingsByKey[SettingsPanelSchema.FrameGenerationKey];
-            panel._frameMultiplierRow = binding.BindingsByKey[SettingsPanelSchema.FrameMultiplierKey];
+            var primaryPage = panel._pages[0];
+            panel._enabledRow = primaryPage.BindingsByKey[SettingsPanelSchema.EnabledKey];
+            panel._upscalerRow = primaryPage.BindingsByKey[SettingsPanelSchema.UpscalerKey];
+            panel._modeRow = primaryPage.BindingsByKey[SettingsPanelSchema.ModeKey];
+            panel._frameGenerationRow = primaryPage.BindingsByKey[SettingsPanelSchema.FrameGenerationKey];
+            panel._frameMultiplierRow = primaryPage.BindingsByKey[SettingsPanelSchema.FrameMultiplierKey];
             // Column ownership may drop extra pages that do not fit, so it runs before rows are
             // reparented out of staging.
             if (!panel.TryOwnCategoryColumn(source, staging.transform, out var ownershipFailure))
@@ -302,7 +302,7 @@ internal sealed partial class SettingsPanel
             // Staging is cleared so Cleanup, if reached later, will not destroy it twice.
             Object.Destroy(staging);
             staging = null;
-            Log.LogInfo($"{binding.Label} settings category built from {binding.All.Length} bound rows " +
+            Log.LogInfo($"{primaryPage.Label} settings category built from {primaryPage.All.Length} bound rows " +
                 $"(menu id={menu.GetInstanceID()}, column id={panel._columnId}, " +
                 $"graphics tab parent id={panel._graphicsParentId}, " +
                 $"distinct tab parents={(panel._distinctTabParents ? "yes" : "no")}).");
@@ -396,7 +396,7 @@ internal sealed partial class SettingsPanel
             {
                 Label = neural?.Label ?? CategoryLabel,
                 ObjectName = neural?.CategoryObjectName ?? CategoryObjectName,
-                Catagory = category,
+                Category = category,
                 RowParent = rowParent,
                 CloneRoot = cloneRoot,
             };
@@ -625,7 +625,7 @@ internal sealed partial class SettingsPanel
     {
         public string Label = "";
         public string ObjectName = "";
-        public SettingsCatagory Catagory;
+        public SettingsCatagory Category;
         public Transform RowParent;
         public GameObject CloneRoot;
         public GameObject CategoryButton;
@@ -893,8 +893,8 @@ internal sealed partial class SettingsPanel
             return false;
         }
 
-        var graphicsRect = RectOf(graphicsParent);
-        if (graphicsRect == null)
+        var graphicsParentRect = RectOf(graphicsParent);
+        if (graphicsParentRect == null)
         {
             failure = "the graphics category tab has no RectTransform parent (" + Describe(graphicsParent) + ")";
             return false;
@@ -910,7 +910,7 @@ internal sealed partial class SettingsPanel
             ("Controls", _menu.catagoryControls), ("Rebind", _menu.catagoryRebind),
         };
         var seenCategories = new HashSet<int>();
-        var seenInputs = new HashSet<int>();
+        var seenTabs = new HashSet<int>();
         var stockTabs = new List<(string Label, UnityEngine.UI.Selectable Selectable, RectTransform Rect)>();
         foreach (var (label, category) in stockCategories)
         {
@@ -928,7 +928,7 @@ internal sealed partial class SettingsPanel
                 failure = "the " + label + " category tab is missing (category id=" + categoryId + ")";
                 return false;
             }
-            if (!seenInputs.Add(candidate.GetInstanceID()))
+            if (!seenTabs.Add(candidate.GetInstanceID()))
             {
                 failure = "the " + label + " category tab is shared with another category (" + DescribeTab(candidate) + ")";
                 return false;
@@ -987,15 +987,15 @@ internal sealed partial class SettingsPanel
 
         // Compares instance ID and native pointer, so a managed wrapper of a different object with
         // a reused ID does not match.
-        var graphically = stockTabs.Find(entry => SameNative(entry.Selectable, sourceButton));
-        if (graphically.Rect == null)
+        var graphicsTab = stockTabs.Find(entry => SameNative(entry.Selectable, sourceButton));
+        if (graphicsTab.Rect == null)
         {
             failure = "the Graphics category tab could not be identified in the column ("
                 + DescribeTab(sourceButton) + ")";
             return false;
         }
 
-        if (!TryMeasureTab(graphically.Rect, common, out var graphicsMeasurement, out var graphicsReason))
+        if (!TryMeasureTab(graphicsTab.Rect, common, out var graphicsMeasurement, out var graphicsReason))
         {
             failure = "the Graphics category tab cannot be measured: " + graphicsReason + " ("
                 + DescribeTab(sourceButton) + ")";
@@ -1018,7 +1018,7 @@ internal sealed partial class SettingsPanel
                 if (extraRect == null || extraRect.gameObject.name.StartsWith("BigScale.", StringComparison.Ordinal))
                     continue;
                 if (!Contains(common, extraRect.transform)) continue;
-                if (!TryMeasureTab(extraRect, common, out var measurement, out var measurementFailure))
+                if (!TryMeasureTab(extraRect, common, out var measurement, out _))
                     continue;
                 // Only buttons whose horizontal extent overlaps the Graphics tab count as part of
                 // its column.
@@ -1142,7 +1142,7 @@ internal sealed partial class SettingsPanel
                 ReleaseCategoryColumn(false);
                 return false;
             }
-            if (!CreateCategoryButton(page, previous, graphicsRect, staging, out var buttonFailure))
+            if (!CreateCategoryButton(page, previous, graphicsParentRect, staging, out var buttonFailure))
             {
                 failure = buttonFailure;
                 if (index == 0)
@@ -1516,16 +1516,16 @@ internal sealed partial class SettingsPanel
             var outwardShifts = new Vector3[count];
             for (var index = 0; index < count; index++)
             {
-                var source = ordered[index].Label;
+                var label = ordered[index].Label;
                 var fit = measured[index];
                 if (!CategoryColumnLayout.TryGetSlot(top, bottom, fit.Top - fit.Bottom, count, index,
                         out var targetHeight, out var targetCenterY))
-                    return FailLayout(checkpoint, "the " + source + " category tab has no slot " + index +
+                    return FailLayout(checkpoint, "the " + label + " category tab has no slot " + index +
                         " in the stock column");
                 if (!CategoryColumnLayout.TryMapSlot(fit.CenterY, fit.LocalHeight, fit.PivotY,
                         fit.VerticalAxisY, fit.HorizontalSpanY, targetHeight, targetCenterY,
                         out targetHeights[index], out var axisDelta))
-                    return FailLayout(checkpoint, "the " + source + " category tab cannot be mapped into slot " + index + " " +
+                    return FailLayout(checkpoint, "the " + label + " category tab cannot be mapped into slot " + index + " " +
                         "(height=" + fit.LocalHeight.ToString("F3") + ", pivotY=" + fit.PivotY.ToString("F3") +
                         ", axisY=" + fit.VerticalAxisY.ToString("F3") + ", horizontalSpanY=" + fit.HorizontalSpanY.ToString("F3") + ", " +
                         Describe(ordered[index].Rect.transform) + ")");
@@ -1540,7 +1540,7 @@ internal sealed partial class SettingsPanel
                 if (!IsFinite(targetHeights[index]) || targetHeights[index] <= 0
                     || !IsFinite(outwardShifts[index].x) || !IsFinite(outwardShifts[index].y)
                     || !IsFinite(outwardShifts[index].z))
-                    return FailLayout(checkpoint, "the " + source + " category tab has no finite placement");
+                    return FailLayout(checkpoint, "the " + label + " category tab has no finite placement");
             }
 
             for (var index = 0; index < count; index++)
@@ -1677,7 +1677,7 @@ internal sealed partial class SettingsPanel
         if (page.CloneRoot != null)
             try { Object.Destroy(page.CloneRoot); } catch { }
         page.CloneRoot = null;
-        page.Catagory = null;
+        page.Category = null;
     }
 
     private void DisableOwnedLayoutGroups()
@@ -1742,15 +1742,15 @@ internal sealed partial class SettingsPanel
         var originalSelection = eventSystem != null ? eventSystem.currentSelectedGameObject : null;
         // Only true when the page's own tab was selected; in that case it gets the selection back
         // after the swap.
-        var focusedCategoryHost = originalSelection != null && originalSelection == page.CategoryButton;
+        var pageTabWasSelected = originalSelection != null && originalSelection == page.CategoryButton;
         // Laid out before the swap so the swap sees the tabs in place.
         ApplyCategoryLayout();
 
-        try { _menu.SwapToCatagory(page.Catagory); }
+        try { _menu.SwapToCatagory(page.Category); }
         catch (Exception e)
         {
             Log.LogWarning("SwapToCatagory failed, falling back to NavigateToCatagory: " + e.Message);
-            try { _menu.NavigateToCatagory(page.Catagory); }
+            try { _menu.NavigateToCatagory(page.Category); }
             catch (Exception e2)
             {
                 Log.LogError("Could not open the " + page.Label + " category: " + e2.Message);
@@ -1763,14 +1763,14 @@ internal sealed partial class SettingsPanel
             if (!ReferenceEquals(candidate, page))
                 try
                 {
-                    if (candidate.Catagory != null) candidate.Catagory.gameObject.SetActive(false);
+                    if (candidate.Category != null) candidate.Category.gameObject.SetActive(false);
                 }
                 catch (Exception e)
                 {
                     Log.LogWarning("Could not hide an inactive " + candidate.Label + " page: " + e.Message);
                 }
 
-        try { page.Catagory.gameObject.SetActive(true); }
+        try { page.Category.gameObject.SetActive(true); }
         catch (Exception e)
         {
             Log.LogWarning("Could not activate the " + page.Label + " category page: " + e.Message);
@@ -1782,10 +1782,10 @@ internal sealed partial class SettingsPanel
 
         // Reassigned on every show because the menu may have replaced the rows array during the
         // swap.
-        page.Catagory.rows = new Il2CppReferenceArray<SettingsRow>(page.All);
+        page.Category.rows = new Il2CppReferenceArray<SettingsRow>(page.All);
         if (page.ButtonSelectable != null)
         {
-            page.Catagory.catagoryButton = page.ButtonSelectable;
+            page.Category.catagoryButton = page.ButtonSelectable;
             EnsureCategoryButtonListed();
         }
         if (!page.LocalisationStripped)
@@ -1800,7 +1800,7 @@ internal sealed partial class SettingsPanel
 
         RebuildSelectables();
         RebuildNavigation();
-        if (focusedCategoryHost && eventSystem != null && originalSelection != null
+        if (pageTabWasSelected && eventSystem != null && originalSelection != null
             && originalSelection.activeInHierarchy
             && eventSystem.currentSelectedGameObject != originalSelection)
             eventSystem.SetSelectedGameObject(originalSelection);
@@ -1816,7 +1816,7 @@ internal sealed partial class SettingsPanel
         {
             try
             {
-                if (page.Catagory != null) page.Catagory.gameObject.SetActive(false);
+                if (page.Category != null) page.Category.gameObject.SetActive(false);
             }
             catch (Exception e)
             {
@@ -2224,7 +2224,7 @@ internal sealed partial class SettingsPanel
                     ClearListeners(row.rightButton);
                     ClearListeners(row.slider);
                 }
-                if (page.Catagory != null) Object.Destroy(page.Catagory.gameObject);
+                if (page.Category != null) Object.Destroy(page.Category.gameObject);
                 if (page.CloneRoot != null) Object.Destroy(page.CloneRoot);
             }
         }
@@ -2373,7 +2373,7 @@ internal sealed partial class SettingsPanel
 
             // Stay visible only while the menu remains on one of this panel's pages.
             foreach (var page in owned._pages)
-                if (__instance.activeCatagory == page.Catagory) return;
+                if (__instance.activeCatagory == page.Category) return;
             owned.Hide();
         }
 

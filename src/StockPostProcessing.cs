@@ -262,9 +262,9 @@ internal sealed class StockPostProcessing
         // instead of failing mid-frame.
         if (pass.m_DepthOfField.IsActive() && !cameraData.isSceneViewCamera && dofMaterial != null)
         {
-            var fullCoc = color;
-            pass.RenderDoF(renderGraph, resourceData, cameraData, ref color, ref fullCoc);
-            color = fullCoc;
+            var dofTarget = color;
+            pass.RenderDoF(renderGraph, resourceData, cameraData, ref color, ref dofTarget);
+            color = dofTarget;
         }
     }
 
@@ -285,16 +285,16 @@ internal sealed class StockPostProcessing
             enableMotionBlur = ScriptableRenderer.current is { } renderer && renderer.SupportsMotionVectors();
         if (enableMotionBlur)
         {
-            var motionSource = color;
-            pass.RenderMotionBlur(renderGraph, resourceData, cameraData, ref color, ref motionSource);
-            color = motionSource;
+            var motionBlurTarget = color;
+            pass.RenderMotionBlur(renderGraph, resourceData, cameraData, ref color, ref motionBlurTarget);
+            color = motionBlurTarget;
         }
 
         if (pass.m_PaniniProjection.IsActive() && !isSceneViewCamera)
         {
-            var paniniSource = color;
-            pass.RenderPaniniProjection(renderGraph, cameraData.camera, ref color, ref paniniSource);
-            color = paniniSource;
+            var paniniTarget = color;
+            pass.RenderPaniniProjection(renderGraph, cameraData.camera, ref color, ref paniniTarget);
+            color = paniniTarget;
         }
 
         var material = pass.m_Materials.uber;
@@ -305,11 +305,11 @@ internal sealed class StockPostProcessing
         // it describes the image they actually process.
         var cameraTargetDescriptor = color.GetDescriptor(renderGraph);
         // Stays null unless bloom runs, and is then passed on to the uber pass.
-        TextureHandle internalLutTexture = TextureHandle.nullHandle;
+        TextureHandle bloomTexture = TextureHandle.nullHandle;
 
         if (pass.m_Bloom.IsActive())
         {
-            pass.RenderBloomTexture(renderGraph, ref color, ref internalLutTexture, cameraData.isAlphaOutputEnabled);
+            pass.RenderBloomTexture(renderGraph, ref color, ref bloomTexture, cameraData.isAlphaOutputEnabled);
             // Bloom setup binds the bloom result to the uber material, so it must follow the bloom
             // texture render.
             SetupBloomUnboxed(pass, renderGraph, material, cameraTargetDescriptor);
@@ -349,7 +349,7 @@ internal sealed class StockPostProcessing
         // The uber pass must come last, after every keyword and property on the material has been
         // set above.
         pass.RenderUberPost(renderGraph, frameData, cameraData, postProcessingData,
-            ref color, ref postProcessingTarget, ref lutTexture, ref internalLutTexture,
+            ref color, ref postProcessingTarget, ref lutTexture, ref bloomTexture,
             ref overlayUITexture, hdrRequired, requireAlphaOutput);
     }
 }

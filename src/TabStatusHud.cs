@@ -283,7 +283,7 @@ namespace BigScale
                 return false;
             }
 
-            RectTransform hostRect = overlay as RectTransform;
+            RectTransform overlayRect = overlay as RectTransform;
             // Row corners are computed in view space and carried through world space into the
             // overlay's local space, so any scale or offset between the canvas and the overlay is
             // honoured.
@@ -303,10 +303,10 @@ namespace BigScale
             // With zero anchors and pivot, anchoredPosition is measured from the overlay rect's
             // lower-left corner. For example, a lower-left x of -940 in an overlay whose xMin is
             // -960 gives 20.
-            Vector2 anchored = hostRect != null
+            Vector2 anchored = overlayRect != null
                 ? new Vector2(
-                    lowerLeft.x - hostRect.rect.xMin,
-                    lowerLeft.y - hostRect.rect.yMin)
+                    lowerLeft.x - overlayRect.rect.xMin,
+                    lowerLeft.y - overlayRect.rect.yMin)
                 : new Vector2(lowerLeft.x, lowerLeft.y);
             if (!float.IsFinite(anchored.x) || !float.IsFinite(anchored.y))
             {
@@ -611,11 +611,11 @@ namespace BigScale
                 return;
             }
 
-            string stable = coordinator.DecorateStockFps(source);
+            string decorated = coordinator.DecorateStockFps(source);
             _lastStock = source;
-            _lastDecorated = stable;
-            if (!string.Equals(current, stable, StringComparison.Ordinal))
-                stockField.text = stable;
+            _lastDecorated = decorated;
+            if (!string.Equals(current, decorated, StringComparison.Ordinal))
+                stockField.text = decorated;
         }
 
         private void ReportMissingHierarchy(Transform overlay, bool hasDisplay)

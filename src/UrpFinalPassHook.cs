@@ -45,11 +45,11 @@ internal sealed class UrpFinalPassHook
         }
         _harmony = harmony;
 
-        var renderer = typeof(PostProcessPassRenderGraph);
-        var uber = AccessTools.Method(renderer, "RenderUberPost");
-        var postExit = AccessTools.Method(renderer, "RenderPostProcessingRenderGraph");
-        var finalPass = AccessTools.Method(renderer, "RenderFinalPassRenderGraph");
-        var finalBlitType = renderer.Assembly.GetType("UnityEngine.Rendering.Universal.Internal.FinalBlitPass");
+        var postProcessPass = typeof(PostProcessPassRenderGraph);
+        var uber = AccessTools.Method(postProcessPass, "RenderUberPost");
+        var postExit = AccessTools.Method(postProcessPass, "RenderPostProcessingRenderGraph");
+        var finalPass = AccessTools.Method(postProcessPass, "RenderFinalPassRenderGraph");
+        var finalBlitType = postProcessPass.Assembly.GetType("UnityEngine.Rendering.Universal.Internal.FinalBlitPass");
         var finalBlit = finalBlitType == null ? null : AccessTools.Method(finalBlitType, "Render");
 
         // All four targets must exist; a partial patch set is never installed.

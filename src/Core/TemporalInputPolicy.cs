@@ -24,8 +24,7 @@ public static class TemporalInputPolicy
 
         // Y is negated when row zero is the top. For example, 1920x1080 gives (-1920, -1080) with
         // a top origin and (-1920, 1080) without.
-        int vRows = uvStartsAtTop ? -renderHeight : renderHeight;
-        return (-renderWidth, vRows);
+        return (-renderWidth, uvStartsAtTop ? -renderHeight : renderHeight);
     }
 
     /// <summary>
