@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BigScale.Tests.Jobs;
 
-/// <summary>Jobs 4 and 6: desktop frame generation and the hold-TAB HUD.</summary>
+/// <summary>Desktop frame generation and the hold-TAB HUD.</summary>
 public class FrameGenerationTests
 {
     private const string Hud = "hold-tab; frames 60; hud";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BigScale.Tests.Jobs;
 
-/// <summary>Jobs 1, 2 and 11: Load, settings repair and change, Shutdown.</summary>
+/// <summary>Load, settings repair and change, Shutdown.</summary>
 public class LoadSettingsShutdownTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BigScale.Tests.Jobs;
 
-/// <summary>Jobs 8 and 9: neural rendering with its character mask, and player motion vectors.</summary>
+/// <summary>Neural rendering with its character mask, and player motion vectors.</summary>
 public class NeuralRenderingTests
 {
     private const string StatusScript = "settings; frames 1; tab Neural Rendering; page";

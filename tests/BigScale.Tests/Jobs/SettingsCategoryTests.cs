@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BigScale.Tests.Jobs;
 
-/// <summary>Job 5: the Upscaling category in the game's settings menu.</summary>
+/// <summary>The Upscaling category in the game's settings menu.</summary>
 public class SettingsCategoryTests
 {
     [Fact]

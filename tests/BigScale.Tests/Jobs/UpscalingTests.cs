@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BigScale.Tests.Jobs;
 
-/// <summary>Jobs 3 and 10: upscaling end to end, and the Big Visuals companion.</summary>
+/// <summary>Upscaling end to end, and the Big Visuals companion.</summary>
 public class UpscalingTests
 {
     private const string HudScript = "hold-tab; frames 20; hud; camera";

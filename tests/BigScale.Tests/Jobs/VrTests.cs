@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BigScale.Tests.Jobs;
 
-/// <summary>Job 7: VR with the BigWalkVR companion.</summary>
+/// <summary>VR with the BigWalkVR companion.</summary>
 public class VrTests
 {
     private static readonly string[] Vr = { "-bigwalkvr-vr", "--companion", "BigWalkVR" };
