@@ -34,15 +34,15 @@ internal sealed class CharacterMaskPass
     private const string PassName = "BigScale.CharacterMask";
     private const string TextureName = "BigScale.CharacterMask";
     private const string DepthTextureName = "BigScale.CharacterMaskDepth";
-    /// <summary>
-    /// PayloadCount bounds how many passes can be recorded before execution: a ninth Record reuses
-    /// the first slot and replaces its token, so that pass finds no payload and is skipped.
-    /// </summary>
     private const string ScratchTextureName = "BigScale.CharacterMaskScratch";
 
     // Several passes can be recorded before any executes. Each pass carries a
     // token in its data's downsample field that selects its payload from a
     // bounded ring.
+    /// <summary>
+    /// PayloadCount bounds how many passes can be recorded before execution: a ninth Record reuses
+    /// the first slot and replaces its token, so that pass finds no payload and is skipped.
+    /// </summary>
     private const int PayloadCount = 8;
 
     /// <summary>

@@ -2,11 +2,11 @@ namespace BigScale;
 
 using BigScale.Core;
 
+/// <summary>
+/// Names the surface a hudless input has to come from.
+/// </summary>
 internal enum HudlessRequirement
 {
-    /// <summary>
-    /// Names the surface a hudless input has to come from.
-    /// </summary>
     None,
     Overlay,
     CameraColor,
